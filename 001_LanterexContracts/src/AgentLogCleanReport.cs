@@ -17,3 +17,16 @@ public sealed class AgentLogCleanReport
 
     public List<AgentLogCleanFile> Files { get; set; } = new();
 }
+
+/// <summary>
+/// One file a log-cleanup pass considered. Result is "kept", "deleted", "busy" or "error", the
+/// same four outcomes the report counts; Error carries the reason for "error".
+/// </summary>
+public sealed class AgentLogCleanFile
+{
+    public string Name { get; set; } = "";
+    public long SizeBytes { get; set; }
+    public DateTimeOffset LastWriteUtc { get; set; }
+    public string Result { get; set; } = "";
+    public string? Error { get; set; }
+}

@@ -143,7 +143,7 @@ public sealed class KktComPortDto
     /// Manageable defaults to true, so a payload that omits it deserializes as manageable. Only an
     /// explicit false turns it off.
     /// </summary>
-    public sealed class ServiceInfoDto
+    public sealed class ServiceStatusDto
 {
     public ServiceState State { get; set; }
     public bool StopForbidden { get; set; }
@@ -167,4 +167,24 @@ public sealed class KktComPortDto
     public bool PolicyManaged { get; set; }
     public bool OffByLanterex { get; set; }
     public DateTimeOffset? RestoreAtUtc { get; set; }
+}
+
+/// <summary>
+/// Kind is one of the NetworkAdapterKind codes.
+/// </summary>
+public sealed class NetworkAdapterDto
+{
+    public string Name { get; set; } = "";
+    public string Kind { get; set; } = NetworkAdapterKind.Other;
+    public string? Description { get; set; }
+    public string? Mac { get; set; }
+    public List<string> Ips { get; set; } = new();
+    public bool Up { get; set; }
+}
+
+public sealed class InstalledProgramDto
+{
+    public string Name { get; set; } = "";
+    public string? Version { get; set; }
+    public string? Publisher { get; set; }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Lanterex.Contracts.Scenarios;
 
 namespace Lanterex.Contracts;
 
@@ -58,6 +59,17 @@ public sealed class ProgressEvent
     public long? TotalBytes { get; set; }
     public long? BytesPerSec { get; set; }
     public int? EtaSec { get; set; }
+}
+
+/// <summary>
+/// One step of a command run, in the order the steps ran.
+/// </summary>
+public sealed class StepResultDto
+{
+    public string Title { get; set; } = "";
+    public OperationOutcome Outcome { get; set; }
+    public string Message { get; set; } = "";
+    public long ElapsedMs { get; set; }
 }
 
 public sealed class ScenarioParamsReply

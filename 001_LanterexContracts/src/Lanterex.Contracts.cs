@@ -10,7 +10,8 @@ public enum CommandOrigin
 {
     LocalOperator = 0,
     RemoteStaff = 1,
-    Scheduled = 2
+    Scheduled = 2,
+    PassiveDetection = 3
 }
 
 /// <summary>
@@ -90,7 +91,9 @@ public enum OperationOutcome
     Failed = 2,
     Skipped = 3,
     NeedsData = 4,
-    Blocked = 5
+    Blocked = 5,
+    NeedsConfirmation = 6,
+    RetryRequested = 7
 }
 
 public enum ServiceState

@@ -186,7 +186,8 @@ function Lanterex-Problem($why) { Write-Output ('" + ProblemPrefix + @" ' + $why
             if (root.ValueKind != JsonValueKind.Object) return null;
             // Anything but the number 1 in "lanterex" is rejected, so JSON from other tools or a
             // future version is ignored.
-            if (!root.TryGetProperty("lanterex", out var tag) || tag.ValueKind != JsonValueKind.Number || tag.GetInt32() != 1)
+            if (!root.TryGetProperty("lanterex", out var tag) || tag.ValueKind != JsonValueKind.Number
+                || !tag.TryGetInt32(out var version) || version != 1)
                 return null;
 
             // An unknown or missing state becomes Unknown, never Ok.

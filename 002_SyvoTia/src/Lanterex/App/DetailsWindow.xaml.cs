@@ -159,7 +159,7 @@ public partial class DetailsWindow : Window
         try
         {
             // The request is marked DryRun whatever mode the config sets.
-            var request = new RecoveryRequest { Type = CommandType.TestRestart, DryRun = true, Origin = CommandOrigin.PassiveDetection };
+            var request = new RecoveryRequest { Type = CommandType.DryRunCheck, DryRun = true, Origin = CommandOrigin.PassiveDetection };
             var progress = new Progress<ProgressEvent>(ev => Append(ev.Message ?? ""));
             // ConfigureAwait(true) resumes on the UI thread, which the following control updates
             // need.

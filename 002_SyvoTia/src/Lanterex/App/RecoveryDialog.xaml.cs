@@ -351,7 +351,7 @@ public partial class RecoveryDialog : Window
     private static string OutcomeIcon(OperationOutcome? o) => o switch
     {
         OperationOutcome.Success => "✅",
-        OperationOutcome.PartialSuccess => "⚠️",
+        OperationOutcome.Partial => "⚠️",
         OperationOutcome.Failed => "❌",
         OperationOutcome.Blocked => "⛔",
         OperationOutcome.NeedsConfirmation => "ℹ️",
@@ -362,7 +362,7 @@ public partial class RecoveryDialog : Window
     private static string Headline(OperationOutcome o) => o switch
     {
         OperationOutcome.Success => "✅ Касса починена",
-        OperationOutcome.PartialSuccess => "⚠️ Починено частично",
+        OperationOutcome.Partial => "⚠️ Починено частично",
         OperationOutcome.Blocked => "⛔ Касса занята",
         OperationOutcome.NeedsConfirmation => "ℹ️ Нужно уточнение",
         _ => "❌ Не удалось",
@@ -375,7 +375,7 @@ public partial class RecoveryDialog : Window
     {
         OperationOutcome.Success => (Brush)Application.Current.FindResource("OkBrush"),
         OperationOutcome.Failed or OperationOutcome.Blocked => (Brush)Application.Current.FindResource("ErrorBrush"),
-        OperationOutcome.PartialSuccess or OperationOutcome.NeedsConfirmation => (Brush)Application.Current.FindResource("BusyBrush"),
+        OperationOutcome.Partial or OperationOutcome.NeedsConfirmation => (Brush)Application.Current.FindResource("BusyBrush"),
         _ => Brushes.DimGray,
     };
 

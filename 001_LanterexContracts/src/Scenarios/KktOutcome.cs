@@ -1,5 +1,5 @@
 namespace Lanterex.Contracts.Scenarios;
 
 /// <summary>Результат опроса ККТ.</summary>
-public sealed record KktPollOutcome(bool Found, bool Full, bool Busy,
+public sealed record KktOutcome(bool Found, bool Full, bool Busy,
     string Vendor, string ConnectionType, string Message);
