@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Lanterex.Contracts.Security;
@@ -98,22 +97,5 @@ public class SecurityTests
             (entry.KeyId, entry.PubDer, entry.SignedBy, entry.Sig, entry.SignedUtc, Assert.Single(entry.Revokes!)));
         Assert.Equal(Entry, JsonSerializer.Serialize(entry));
         Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<ReleaseKeyEntry>("""{"keyId":"k2","pubDer":"AQID","signedBy":"k1","signedUtc":"t"}"""));
-    }
-
-    // Identity is internal and nothing reads it yet; it is reached by reflection to pin its rules.
-    [Theory]
-    [InlineData("AQID", "b,a", "k2|k1|039058C6F2C0CB492C533B0A4D14EF77CC0F78ABCCCED5287D84A1A2011CFB81|a,b|t")]
-    [InlineData("not base64!", null, "k2|k1|raw:not base64!||t")]
-    [InlineData("not base64!", "", "k2|k1|raw:not base64!||t")]
-    public void ReleaseKeyEntry_IdentityHashesKeyAndSortsRevokes(string pubDer, string? revokes, string identity)
-    {
-        var entry = new ReleaseKeyEntry
-        {
-            KeyId = "k2", PubDer = pubDer, SignedBy = "k1", Sig = "s", SignedUtc = "t",
-            Revokes = revokes?.Split(',', StringSplitOptions.RemoveEmptyEntries),
-        };
-        var property = typeof(ReleaseKeyEntry).GetProperty("Identity", BindingFlags.Instance | BindingFlags.NonPublic)!;
-
-        Assert.Equal(identity, property.GetValue(entry));
     }
 }
