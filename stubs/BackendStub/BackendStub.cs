@@ -1,0 +1,236 @@
+// STAND-IN for the SyvoTia sign-in and billing backend, which cannot be had on this machine.
+// A small HTTP server on 127.0.0.1 (a free port) that answers the client's JSON contract
+// (Bootstrap/BackendClient.cs): /api/auth, /api/payment, /api/promo, /api/email, /api/family.
+// Every device starts unpaid: no subscription and no trial. Only a test's own call gives access
+// (Grant), enables trials (TrialDays) or sets a device's fields (Device). A payment is only
+// started, never completed.
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace SyvoTia.Stubs;
+
+public sealed class BackendStub : IDisposable
+{
+    public const int PromoDays = 7;
+    public const int MaxFamilyDevices = 5;
+
+    private readonly HttpListener _listener = new();
+    private readonly Dictionary<string, StubDevice> _devices = new();
+    private readonly object _gate = new();
+
+    private BackendStub(int port)
+    {
+        BaseUri = new Uri($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add(BaseUri.AbsoluteUri);
+        _listener.Start();
+        _ = ServeAsync();
+    }
+
+    public Uri BaseUri { get; }
+
+    /// <summary>The server catalog every device gets, as JSON objects of the contract.</summary>
+    public JsonArray Servers { get; set; } = [];
+
+    /// <summary>Trial days an e-mail registration grants; 0 (the default) grants none.</summary>
+    public int TrialDays { get; set; }
+
+    /// <summary>The request body last received, for checking what the client sent.</summary>
+    public JsonObject? LastRequest { get; private set; }
+
+    public static BackendStub Start()
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            try { return new BackendStub(port); }
+            catch (HttpListenerException) when (attempt < 5) { }
+        }
+    }
+
+    public StubDevice Device(string id)
+    {
+        lock (_gate)
+        {
+            if (!_devices.TryGetValue(id, out var device))
+                _devices[id] = device = new StubDevice(id, Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(id)))[..4]);
+            return device;
+        }
+    }
+
+    public void Grant(string deviceId, int days)
+    {
+        var device = Device(deviceId);
+        lock (_gate) device.PaidUntil = Today.AddDays(days);
+    }
+
+    public void Dispose() => _listener.Close();
+
+    private static DateOnly Today => DateOnly.FromDateTime(DateTime.UtcNow);
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException) { return; }
+            using var reader = new StreamReader(context.Request.InputStream);
+            var request = JsonNode.Parse(await reader.ReadToEndAsync()) as JsonObject ?? [];
+            int status;
+            JsonObject reply;
+            lock (_gate)
+            {
+                LastRequest = request;
+                var device = (string?)request["device_id"] is { Length: > 0 } id ? Device(id) : null;
+                (status, reply) = device is null ? Error(400, "device_required") : context.Request.Url!.AbsolutePath switch
+                {
+                    "/api/auth" => (200, Auth(device)),
+                    "/api/payment" => Payment(device, (int?)request["months"]),
+                    "/api/promo" => Promo(device, (string?)request["code"]),
+                    "/api/email" => Email(device, (string?)request["email"], (string?)request["promo"]),
+                    "/api/family" => Family(device, (string?)request["action"], (string?)request["code"]),
+                    _ => Error(404, "not_found")
+                };
+            }
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply.ToJsonString()));
+            context.Response.Close();
+        }
+    }
+
+    private static (int, JsonObject) Error(int status, string code) => (status, new JsonObject { ["error"] = code });
+
+    private StubDevice? Root(StubDevice device) =>
+        device.RootId is { } rootId && _devices.GetValueOrDefault(rootId) is { Role: "root" } root ? root : null;
+
+    private DateOnly? AccessUntil(StubDevice device) => device.Role == "child" ? Root(device)?.PaidUntil : device.PaidUntil;
+
+    private bool HasAccess(StubDevice device) => AccessUntil(device) >= Today;
+
+    private JsonObject Auth(StubDevice device)
+    {
+        var access = HasAccess(device);
+        return new JsonObject
+        {
+            ["status"] = access ? "ready" : "no_access",
+            ["xray_uuid"] = access ? new Guid(MD5.HashData(Encoding.UTF8.GetBytes(device.Id))).ToString() : null,
+            ["servers"] = Servers.DeepClone(),
+            ["email"] = device.Email,
+            ["expires_at"] = AccessUntil(device)?.ToString("yyyy-MM-dd"),
+            ["my_ref_id"] = device.RefId,
+            ["ref_id_used"] = device.RefIdUsed,
+            ["ref_uses_count"] = device.RefUses,
+            ["build_status"] = "active",
+            ["discount_final"] = 0,
+            ["renewal_options"] = new JsonArray(
+                new JsonObject { ["months"] = 12, ["amount"] = 1800.00m, ["list_amount"] = 2400.00m, ["period_discount"] = 25 },
+                new JsonObject { ["months"] = 3, ["amount"] = 540.00m, ["list_amount"] = 600.00m, ["period_discount"] = 10 },
+                new JsonObject { ["months"] = 1, ["amount"] = 200.00m, ["list_amount"] = 200.00m, ["period_discount"] = 0 }),
+            ["family"] = new JsonObject
+            {
+                ["role"] = device.Role,
+                ["available"] = device.Role != "classic" || access,
+                ["family_ref_id"] = device.Role == "root" ? device.FamilyCode : null,
+                ["total_devices"] = device.Role == "root" ? 1 + _devices.Values.Count(other => other.RootId == device.Id) : null,
+                ["max_devices"] = device.Role == "root" ? MaxFamilyDevices : null,
+                ["broken"] = device.Role == "child" && Root(device) is null
+            }
+        };
+    }
+
+    private (int, JsonObject) Payment(StubDevice device, int? months)
+    {
+        if (months is not (1 or 3 or 12)) return Error(400, "invalid_months");
+        if (device.Email is null) return Error(409, "email_required");
+        return (200, new JsonObject { ["confirmation_url"] = new Uri(BaseUri, $"pay/{Guid.NewGuid():N}").AbsoluteUri });
+    }
+
+    private (int, JsonObject) Promo(StubDevice device, string? code)
+    {
+        var owner = _devices.Values.FirstOrDefault(other => other.RefId == code);
+        if (owner is null) return Error(409, "invalid_promo");
+        if (owner == device) return Error(409, "self_referral");
+        if (device.RefIdUsed is not null) return Error(409, "already_used");
+        if (!HasAccess(device)) return Error(409, "no_active_access");
+        UsePromo(device, owner);
+        return (200, new JsonObject { ["days_added"] = PromoDays });
+    }
+
+    private (int, JsonObject) Email(StubDevice device, string? email, string? promo)
+    {
+        if (email is null || !email.Contains('@')) return Error(400, "invalid_email");
+        if (TrialDays <= 0 || device.TrialUsed) return Error(409, "trial_unavailable");
+        device.Email = email;
+        device.TrialUsed = true;
+        device.PaidUntil = Today.AddDays(TrialDays);
+        var owner = promo is null ? null : _devices.Values.FirstOrDefault(other => other.RefId == promo);
+        var promoResult = promo is null ? null : owner is null ? "invalid" : owner == device ? "self" : "applied";
+        if (promoResult == "applied") UsePromo(device, owner!);
+        return (200, new JsonObject
+        {
+            ["trial_days"] = TrialDays,
+            ["promo_result"] = promoResult,
+            ["promo_days_added"] = promoResult == "applied" ? PromoDays : null
+        });
+    }
+
+    private void UsePromo(StubDevice device, StubDevice owner)
+    {
+        device.RefIdUsed = owner.RefId;
+        owner.RefUses++;
+        device.PaidUntil = device.PaidUntil?.AddDays(PromoDays);
+    }
+
+    private (int, JsonObject) Family(StubDevice device, string? action, string? code)
+    {
+        switch (action)
+        {
+            case "enable" when device.Role == "classic":
+                if (!HasAccess(device)) return Error(409, "family_access_not_convertible");
+                device.Role = "root";
+                device.FamilyCode = new string(Enumerable.Range(0, 8).Select(_ => "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[Random.Shared.Next(32)]).ToArray());
+                break;
+            case "disable" when device.Role == "root":
+                device.Role = "classic";
+                device.FamilyCode = null;
+                break;
+            case "join" when device.Role == "classic":
+                var root = _devices.Values.FirstOrDefault(other => other.Role == "root" && other.FamilyCode == code);
+                if (root is null || !HasAccess(root)) return Error(409, "family_code_invalid");
+                if (root == device) return Error(409, "family_self_join_forbidden");
+                if (_devices.Values.Count(other => other.RootId == root.Id) + 1 >= MaxFamilyDevices) return Error(409, "family_limit_reached");
+                device.Role = "child";
+                device.RootId = root.Id;
+                break;
+            case "leave" when device.Role == "child":
+                device.Role = "classic";
+                device.RootId = null;
+                break;
+            default:
+                return Error(409, "family_state_invalid");
+        }
+        return (200, []);
+    }
+}
+
+/// <summary>What the stand-in knows of one device; tests may set any field.</summary>
+public sealed class StubDevice(string id, string refId)
+{
+    public string Id { get; } = id;
+    public string RefId { get; } = refId;
+    public string? Email { get; set; }
+    public DateOnly? PaidUntil { get; set; }
+    public bool TrialUsed { get; set; }
+    public string? RefIdUsed { get; set; }
+    public int RefUses { get; set; }
+    public string Role { get; set; } = "classic";
+    public string? FamilyCode { get; set; }
+    public string? RootId { get; set; }
+}

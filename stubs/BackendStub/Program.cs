@@ -1,0 +1,4 @@
+// Runs the backend stand-in (BackendStub.cs) on a free loopback port until the process is stopped.
+using var stub = SyvoTia.Stubs.BackendStub.Start();
+Console.WriteLine(stub.BaseUri);
+await Task.Delay(Timeout.Infinite);
