@@ -25,6 +25,7 @@ public class ConfigAndLoggingTests : IDisposable
 
         Assert.Equal("Information", config.Logging.Level);
         Assert.False(config.App.DryRun);
+        Assert.Equal("http://127.0.0.1:5080/", config.Hub.BaseUrl);
     }
 
     [Theory]

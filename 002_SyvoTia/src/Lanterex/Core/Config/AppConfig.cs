@@ -8,6 +8,7 @@ public sealed class AppConfig
 {
     public LoggingSettings Logging { get; set; } = new();
     public AppSettings App { get; set; } = new();
+    public HubSettings Hub { get; set; } = new();
 }
 
 /// <summary>Секция Logging.</summary>
@@ -25,4 +26,11 @@ public sealed class AppSettings
 {
     /// <summary>true — агент только показывает, что сделал бы, и ничего не меняет.</summary>
     public bool DryRun { get; set; }
+}
+
+/// <summary>Секция Hub: сервер, которому агент подчиняется и на котором подключается касса.</summary>
+public sealed class HubSettings
+{
+    /// <summary>Адрес сервера, например https://hub.example/; пусто — сервер не задан.</summary>
+    public string BaseUrl { get; set; } = "";
 }

@@ -14,9 +14,16 @@ public static class InstallCodeSource
 {
     public const string StoredFileName = "install-code.txt";
 
+    private const string CodePattern = "[A-Za-z0-9][A-Za-z0-9-]{2,62}[A-Za-z0-9]";
+
     private static readonly Regex NameRx = new(
-        @"^Lanterex_(?<code>[A-Za-z0-9][A-Za-z0-9-]{2,62}[A-Za-z0-9])(?: \(\d+\))?$",
+        @"^Lanterex_(?<code>" + CodePattern + @")(?: \(\d+\))?$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    private static readonly Regex CodeRx = new("^" + CodePattern + @"\z", RegexOptions.CultureInvariant);
+
+    /// <summary>true — строка имеет вид кода подключения (тот же, что в имени файла агента).</summary>
+    public static bool IsCodeForm(string code) => CodeRx.IsMatch(code);
 
     /// <summary>Код из имени файла программы или null, если имя его не несёт.</summary>
     public static string? FromFileName(string? processPath)
