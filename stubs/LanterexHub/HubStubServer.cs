@@ -71,8 +71,9 @@ public sealed partial class HubStubServer : IDisposable
                 response.StatusCode = status;
                 if (body is not null)
                 {
-                    var bytes = JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), Json);
-                    response.ContentType = "application/json; charset=utf-8";
+                    // A byte array is a file and goes as it is; anything else is JSON.
+                    var bytes = body as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), Json);
+                    response.ContentType = body is byte[] ? "application/octet-stream" : "application/json; charset=utf-8";
                     await response.OutputStream.WriteAsync(bytes);
                 }
             }
