@@ -7,16 +7,10 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using SyvoTia.Windows.Auth;
 using SyvoTia.Windows.Bootstrap;
-using SyvoTia.Windows.Ipc;
-using SyvoTia.Windows.Participants;
-using SyvoTia.Windows.Ui;
-using SyvoTia.Windows.Updater;
 using SyvoTia.Windows.UI;
 using WinRT.Interop;
 using global::Windows.Graphics;
-using AdminComputerInfo = System.Management.ManagementObject;
 
 namespace SyvoTia.Windows;
 
@@ -83,6 +77,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
+#if SYVOTIA_OTHER_VERSION
     private async void LandingQr_Click(object sender, RoutedEventArgs e)
     {
         await LandingQrLauncher.LaunchAsync(
@@ -91,6 +86,7 @@ public sealed partial class MainWindow : Window
             ApplyLandingQrSection,
             ItemTitle.Mono);
     }
+#endif
 
     /// <summary>
     /// Null whenever the identity provider does not return the Available result. Callers then show
@@ -115,6 +111,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
+#if SYVOTIA_OTHER_VERSION
     private async void TelegramChannel_Click(object sender, RoutedEventArgs e)
     {
         await TelegramChannelLauncher.LaunchAsync(
@@ -122,6 +119,7 @@ public sealed partial class MainWindow : Window
             busy => _telegramChannelLaunchBusy = busy,
             ApplyTelegramChannelSection);
     }
+#endif
 
     private void ApplyTechnicalInformation()
     {
@@ -259,7 +257,7 @@ public sealed partial class MainWindow : Window
         // the device id or platform for support.
         var uri = new Uri("tg://msg?to=%40HelpDeskBot&text=" + Uri.EscapeDataString(
             "Здравствуйте, у меня обратный вопрос по кнопке.\n" +
-            "windows;app " + SyvoTia.Windows.Build.BuildInformation.Version + ";" + SupportDeviceIdOrPlatform() + "\n\n"));
+            "windows;app " + SyvoTia.Windows.Build.BuildInformation.DisplayVersion + ";" + SupportDeviceIdOrPlatform() + "\n\n"));
         // A launch failure is ignored, so the click has no visible effect.
         try
         {

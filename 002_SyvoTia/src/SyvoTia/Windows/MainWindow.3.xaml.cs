@@ -17,12 +17,7 @@ using System.Management;
 using SyvoTia.Windows.Bootstrap;
 using SyvoTia.Windows.Core;
 using SyvoTia.Windows.Domain;
-using SyvoTia.Windows.Logs;
-using SyvoTia.Windows.Native;
 using SyvoTia.Windows.Probe;
-using SyvoTia.Windows.Routing;
-using SyvoTia.Windows.SingBox;
-using SyvoTia.Windows.Views;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -50,6 +45,7 @@ namespace SyvoTia.Windows
             };
         }
 
+#if SYVOTIA_OTHER_VERSION
         private async void SubscriptionStatusCard_Click(object sender, RoutedEventArgs e)
         {
             // Review-mode promos buy a fixed free tier directly and never open the payment page.
@@ -75,6 +71,7 @@ namespace SyvoTia.Windows
             }
             UpdateViews();
         }
+#endif
 
         private async void SubscriptionRenew12_Click(object sender, RoutedEventArgs e)
         {
@@ -91,6 +88,7 @@ namespace SyvoTia.Windows
             await BeginPaymentAsync(1);
         }
 
+#if SYVOTIA_OTHER_VERSION
         private async void SubscriptionUpdate_Click(object sender, RoutedEventArgs e)
         {
             var update = _bootstrap.Update ?? AppUpdate.None();
@@ -123,6 +121,7 @@ namespace SyvoTia.Windows
                 ShowUpdateLaunchFailure();
             }
         }
+#endif
 
         private void ShowUpdateLaunchFailure()
         {
@@ -130,6 +129,7 @@ namespace SyvoTia.Windows
             SubscriptionFeedbackTextBlock.Visibility = Visibility.Visible;
         }
 
+#if SYVOTIA_OTHER_VERSION
         private async Task BeginPaymentAsync(int months = 1)
         {
             if (_paymentLaunchBusy) return;
@@ -143,6 +143,7 @@ namespace SyvoTia.Windows
             }
             UpdateViews();
         }
+#endif
 
         private void ShowPaymentFailure()
         {
@@ -484,12 +485,12 @@ namespace SyvoTia.Windows
 
         /// <summary>
         /// Operator precedence matters here: `is` patterns bind tighter than `&amp;&amp;`, so this
-        /// reads as (bootstrap Ready or SubscriptionRequired) and (connection Disconnected or
+        /// reads as (bootstrap Ready or NoAccess) and (connection Disconnected or
         /// Error). Probes own the server list only while no tunnel is up; once connected, health
         /// checks take over.
         /// </summary>
         private bool IsServerProbeOwnerState =>
-            _bootstrap.State is BootstrapState.Ready or BootstrapState.SubscriptionRequired
+            _bootstrap.State is BootstrapState.Ready or BootstrapState.NoAccess
             && _connectionStateMachine.CurrentState is VpnConnectionState.Disconnected or VpnConnectionState.Error;
 
         private bool ShouldRunServerProbes => !_wasBackgrounded && IsServerProbeOwnerState;

@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
                     ? "Подключение…"
                     : status.State == VpnConnectionState.Error && _singBoxProcessController.LastFailureMessage is { Length: > 0 } failureMessage
                         ? failureMessage
-                        : status.State == VpnConnectionState.None ? "Отключено" : status.DisplayText;
+                        : status.State == VpnConnectionState.Disconnected ? "Отключено" : status.DisplayText;
         StatusTextBlock.Foreground = new SolidColorBrush(showServerAction
             ? ColorHelper.FromArgb(255, 250, 204, 51)
             : bootstrapUnavailable

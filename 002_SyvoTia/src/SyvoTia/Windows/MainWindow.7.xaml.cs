@@ -14,27 +14,10 @@ using global::Windows.Graphics.Imaging;
 using global::Windows.Storage;
 using global::Windows.Storage.Streams;
 using global::Windows.System;
-using SyvoTia.Core;
-using SyvoTia.Windows.ControlPanel;
 using SyvoTia.Windows.Bootstrap;
 using SyvoTia.Windows.Build;
 using SyvoTia.Windows.Core;
 using SyvoTia.Windows.Domain;
-using SyvoTia.Windows.Native;
-using SyvoTia.Windows.Onboarding;
-using SyvoTia.Windows.Reachability;
-using SyvoTia.Windows.Recommendations;
-using SyvoTia.Windows.Services;
-using SyvoTia.Windows.Speedtest;
-using SyvoTia.Windows.Speedtest.Charting;
-using SyvoTia.Windows.Speedtest.Composition;
-using SyvoTia.Windows.Speedtest.Geo;
-using SyvoTia.Windows.Speedtest.Models;
-using SyvoTia.Windows.Speedtest.Notifications;
-using SyvoTia.Windows.State;
-using SyvoTia.Windows.Telegram;
-using SyvoTia.Windows.Theming;
-using SyvoTia.Windows.Updates;
 
 namespace SyvoTia.Windows;
 

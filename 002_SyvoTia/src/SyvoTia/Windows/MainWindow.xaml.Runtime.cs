@@ -2,11 +2,7 @@ using System.Media;
 using SyvoTia.Windows.Bootstrap;
 using SyvoTia.Windows.Core;
 using SyvoTia.Windows.Domain;
-using SyvoTia.Windows.Localization;
-using SyvoTia.Windows.Presentation;
 using SyvoTia.Windows.Probe;
-using SyvoTia.Windows.Protection;
-using FontAwesome.Sharp;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -22,16 +18,12 @@ using Microsoft.Web.WebView2.Core;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
-using Microsoft.UI.Windowing;
 using QRCoder;
 using WinRT.Interop;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommunityToolkit.WinUI.Effects;
-using SyvoTia.Windows.Updates;
 using Microsoft.UI;
-using Microsoft.UI.Xaml.Shapes;
 using Windows.UI;
 
 namespace SyvoTia.Windows;
@@ -459,7 +451,7 @@ public sealed partial class MainWindow
                 {
                     var selected = server.Key == _selectedServerKey;
                     var unavailable = _connectionStateMachine.CurrentState is
-                        VpnConnectionState.Idle or VpnConnectionState.Error &&
+                        VpnConnectionState.Disconnected or VpnConnectionState.Error &&
                         !IsServerStartAvailable(server);
                     // Opacity levels: 0.22 for a server that cannot be started while idle or in
                     // error, 1.0 for the selected one, 0.42 for the rest.
@@ -479,7 +471,7 @@ public sealed partial class MainWindow
     private async Task ToggleVpnAsync()
     {
         // In error states the toggle retries the bootstrap instead of connecting.
-        if (_bootstrap.State is BootstrapState.Error or BootstrapState.TokenError or BootstrapState.DeviceLimit)
+        if (_bootstrap.State is BootstrapState.LocalConfigurationError or BootstrapState.NetworkError or BootstrapState.ProtocolError)
         {
             await RefreshBootstrapAsync(AuthRefreshReason.Manual);
             return;
@@ -510,7 +502,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        if (_connectionStateMachine.CurrentState is VpnConnectionState.Idle or VpnConnectionState.Error &&
+        if (_connectionStateMachine.CurrentState is VpnConnectionState.Disconnected or VpnConnectionState.Error &&
             !IsServerStartAvailable(SelectedServer))
         {
             return;

@@ -1,9 +1,5 @@
 using System;
 using SyvoTia.Windows.Bootstrap;
-using SyvoTia.Windows.Logging;
-using SyvoTia.Windows.Payment;
-using SyvoTia.Windows.Purchase;
-using SyvoTia.Windows.Storage;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
