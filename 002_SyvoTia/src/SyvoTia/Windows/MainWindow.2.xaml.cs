@@ -599,7 +599,7 @@ public sealed partial class MainWindow : Window
         if (_registrationPromoResult == "applied" && _registrationPromoDays is int promoDays)
         {
             RegistrationPromoPrefixRun.Text = "Промокод успешно активирован. Добавлено ";
-            RegistrationPromoDaysRun.Text = "+" + promoDays + " дней";
+            RegistrationPromoDaysRun.Text = "+" + DaysPhrase(promoDays);
             RegistrationPromoSuffixRun.Text = " подписки";
             RegistrationSuccessTextBlock.Visibility = Visibility.Visible;
         }

@@ -93,8 +93,9 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            await Launcher.LaunchUriAsync(new Uri("mailto:" + SupportEmailAddress + "?subject=" + Uri.EscapeDataString(subject)));
-            return;
+            // A false result (no mail application) falls through to the message, like an exception.
+            if (await Launcher.LaunchUriAsync(new Uri("mailto:" + SupportEmailAddress + "?subject=" + Uri.EscapeDataString(subject))))
+                return;
         }
         catch
         {

@@ -366,7 +366,7 @@ public sealed partial class MainWindow : Window
         // Success feedback stays visible for as long as a success day count is stored.
         if (_promoSuccessDays is { } days)
         {
-            PromoFeedbackTextBlock.Text = $"Промо-код применён! +{days} дней";
+            PromoFeedbackTextBlock.Text = $"Промо-код применён! +{DaysPhrase(days)}";
             PromoFeedbackTextBlock.Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 101, 217, 155));
             PromoFeedbackTextBlock.Visibility = Visibility.Visible;
         }
