@@ -3,6 +3,7 @@
 // register; a test's own calls set whether it is there, who holds its channel and whether a receipt
 // is open. The test driver's "piot-ready" sets the ТС ПИоТ licence and flag 20 and reboots it.
 using Lanterex.Contracts;
+using Lanterex.Stubs;
 
 namespace Lanterex.CashDeskStub;
 

@@ -3,6 +3,8 @@
 // reads them through the settings Marking.EsmStatusUrl and Marking.LmChzStatusUrl. A test's own
 // calls set their state; a module that is down answers 503.
 
+using Lanterex.Stubs;
+
 namespace Lanterex.CashDeskStub;
 
 public sealed class MarkingModuleServer : LoopbackServer

@@ -16,7 +16,7 @@ namespace Lanterex.Core.Tests;
 /// </summary>
 internal sealed class Desk : IDisposable
 {
-    public readonly HubStubServer Hub = new HubStubServer().Start();
+    public readonly HubStubServer Hub = new();
     public readonly KktDeviceServer Kkt = new();
     public readonly MarkingModuleServer Marking = new();
     public readonly FakeMachine Machine = new();
@@ -27,6 +27,7 @@ internal sealed class Desk : IDisposable
 
     public Desk()
     {
+        Hub.Start();
         Kkt.Start();
         Marking.Start();
         Config = new AppConfig

@@ -7,8 +7,10 @@ namespace Lanterex.Core.Tests;
 
 public class EnrollmentTests : IDisposable
 {
-    private readonly HubStubServer _hub = new HubStubServer().Start();
+    private readonly HubStubServer _hub = new();
     private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("lanterex-key-");
+
+    public EnrollmentTests() => _hub.Start();
 
     public void Dispose()
     {

@@ -1,11 +1,12 @@
-// STAND-IN helper: a small JSON server on 127.0.0.1 for the cash-desk stand-ins (KktDeviceServer,
-// MarkingModuleServer). Routes are exact method + path pairs.
+// STAND-IN helper: a small JSON server on 127.0.0.1 for the stand-ins (the hub's HubStubServer, the
+// cash desk's KktDeviceServer and MarkingModuleServer), compiled into each stand-in project. Routes
+// are exact method + path pairs.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
-namespace Lanterex.CashDeskStub;
+namespace Lanterex.Stubs;
 
 public abstract class LoopbackServer : IDisposable
 {
@@ -68,8 +69,9 @@ public abstract class LoopbackServer : IDisposable
                 response.StatusCode = answer.Status;
                 if (answer.Body is not null)
                 {
-                    var bytes = JsonSerializer.SerializeToUtf8Bytes(answer.Body, answer.Body.GetType(), Json);
-                    response.ContentType = "application/json; charset=utf-8";
+                    // A byte array is a file and goes as it is; anything else is JSON.
+                    var bytes = answer.Body as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(answer.Body, answer.Body.GetType(), Json);
+                    response.ContentType = answer.Body is byte[] ? "application/octet-stream" : "application/json; charset=utf-8";
                     await response.OutputStream.WriteAsync(bytes);
                 }
             }
