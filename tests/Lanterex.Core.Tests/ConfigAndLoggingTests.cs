@@ -1,3 +1,4 @@
+using Lanterex.Contracts.Scenarios;
 using Lanterex.Core.Config;
 using Lanterex.Core.Logging;
 using Serilog.Events;
@@ -26,6 +27,8 @@ public class ConfigAndLoggingTests : IDisposable
         Assert.Equal("Information", config.Logging.Level);
         Assert.False(config.App.DryRun);
         Assert.Equal("http://127.0.0.1:5080/", config.Hub.BaseUrl);
+        // Every scenario the shipped button list names exists: an unknown id would silently drop out.
+        Assert.Equal(config.App.ButtonScenarios, BuiltinScenarios.ResolveButtonScenarios(config.App.ButtonScenarios).Select(s => s.Id));
     }
 
     [Theory]

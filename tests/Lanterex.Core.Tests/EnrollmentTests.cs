@@ -133,19 +133,21 @@ public class EnrollmentTests : IDisposable
     }
 
     [Theory]
-    [InlineData("", null, false, "", "Ключ кассы создаётся…", true)]
-    [InlineData("", "нет доступа", false, "", "Ключ кассы не создан", true)]
-    [InlineData("ab", null, false, "", "Ключ кассы не подключён к серверу", true)]
-    [InlineData("ab", null, true, "", "Ключ кассы: заявка отправляется…", true)]
-    [InlineData("ab", null, false, AgentEnrollment.PendingState, "Ключ кассы ждёт одобрения администратора", true)]
-    [InlineData("ab", null, false, AgentEnrollment.ApprovedState, "Ключ кассы одобрен", false)]
-    public void StripTexts(string fingerprint, string? keyProblem, bool sending, string state, string title, bool visible)
+    [InlineData("", null, false, "", "Ключ кассы создаётся…", true, "ключ кассы создаётся")]
+    [InlineData("", "нет доступа", false, "", "Ключ кассы не создан", true, "ключ кассы не создан")]
+    [InlineData("ab", null, false, "", "Ключ кассы не подключён к серверу", true, "не подключена (нужен код администратора)")]
+    [InlineData("ab", null, true, "", "Ключ кассы: заявка отправляется…", true, "заявка отправляется")]
+    [InlineData("ab", null, false, AgentEnrollment.PendingState, "Ключ кассы ждёт одобрения администратора", true, "ключ ждёт одобрения администратора")]
+    [InlineData("ab", null, false, AgentEnrollment.ApprovedState, "Ключ кассы одобрен", false, "подключена")]
+    public void StripTexts(string fingerprint, string? keyProblem, bool sending, string state, string title, bool visible, string link)
     {
         var view = new AgentEnrollmentView(fingerprint, keyProblem, sending, 1, state, null, 3, null);
 
         Assert.Equal(title, AgentEnrollmentText.Title(view));
         Assert.Equal(visible, AgentEnrollmentText.StripVisible(view));
         Assert.NotEmpty(AgentEnrollmentText.Hint(view));
+        // The wallpaper's «Связь с сервером» line.
+        Assert.Equal(link, AgentEnrollmentText.LinkStatus(view));
     }
 
     [Theory]

@@ -35,6 +35,13 @@ public sealed class AppSettings
 {
     /// <summary>true — агент только показывает, что сделал бы, и ничего не меняет.</summary>
     public bool DryRun { get; set; }
+    /// <summary>
+    /// Сценарии кнопки починки — id встроенных сценариев по порядку; пусто или только неизвестные id —
+    /// диагностика кассы (BuiltinScenarios.ResolveButtonScenarios).
+    /// </summary>
+    public List<string> ButtonScenarios { get; set; } = new();
+    /// <summary>true — агент пишет на обоях номер кассы, IP, своё состояние, связь с сервером и версию.</summary>
+    public bool WallpaperInfo { get; set; }
 }
 
 /// <summary>Секция Hub: сервер, которому агент подчиняется и на котором подключается касса (целевые версии ПО, дистрибутивы).</summary>

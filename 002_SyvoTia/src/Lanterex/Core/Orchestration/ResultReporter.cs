@@ -26,7 +26,8 @@ public static class ResultReporter
         return text.ToString();
     }
 
-    private static string Word(OperationOutcome outcome) => outcome switch
+    /// <summary>Исход одним словом («выполнено», «не удалось»…).</summary>
+    public static string Word(OperationOutcome outcome) => outcome switch
     {
         OperationOutcome.Success => "выполнено",
         OperationOutcome.Partial => "выполнено частично",

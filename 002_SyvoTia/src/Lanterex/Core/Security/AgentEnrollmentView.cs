@@ -57,6 +57,18 @@ public static class AgentEnrollmentText
              "Затем администратор сверит контрольную часть отпечатка и одобрит ключ.",
     };
 
+    /// <summary>Связь с сервером одной строкой (надпись на обоях).</summary>
+    public static string LinkStatus(AgentEnrollmentView view) => view switch
+    {
+        { State: AgentEnrollment.ApprovedState } => "подключена",
+        { KeyProblem: not null } => "ключ кассы не создан",
+        { Fingerprint.Length: 0 } => "ключ кассы создаётся",
+        { Sending: true } => "заявка отправляется",
+        { State.Length: > 0 } => "ключ ждёт одобрения администратора",
+        { CodeProblem: not null } => "код не принят",
+        _ => "не подключена (нужен код администратора)",
+    };
+
     /// <summary>
     /// Контрольная часть — последние 8 цифр отпечатка, двумя группами: их администратор сверяет с
     /// заявкой на сервере.
