@@ -346,7 +346,7 @@ public partial class RecoveryDialog : Window
     }
 
     /// <summary>
-    /// RetryRequested keeps the neutral dot. Null and unknown values show the failure cross.
+    /// Skipped and RetryRequested keep the neutral dot. Null and unknown values show the failure cross.
     /// </summary>
     private static string OutcomeIcon(OperationOutcome? o) => o switch
     {
@@ -355,7 +355,7 @@ public partial class RecoveryDialog : Window
         OperationOutcome.Failed => "❌",
         OperationOutcome.Blocked => "⛔",
         OperationOutcome.NeedsConfirmation => "ℹ️",
-        OperationOutcome.RetryRequested => "•",
+        OperationOutcome.Skipped or OperationOutcome.RetryRequested => "•",
         _ => "❌",
     };
 
@@ -369,7 +369,7 @@ public partial class RecoveryDialog : Window
     };
 
     /// <summary>
-    /// RetryRequested, null and unknown outcomes stay neutral grey.
+    /// Skipped, RetryRequested, null and unknown outcomes stay neutral grey.
     /// </summary>
     private Brush OutcomeBrush(OperationOutcome? o) => o switch
     {
