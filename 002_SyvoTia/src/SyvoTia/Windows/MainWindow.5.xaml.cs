@@ -2,6 +2,7 @@ using SyvoTia.Windows.Bootstrap;
 using SyvoTia.Windows.Core;
 using SyvoTia.Windows.Domain;
 using SyvoTia.Windows.Probe;
+using SyvoTia.Windows.UI;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -299,30 +300,7 @@ public sealed partial class MainWindow : Window
     private void ApplyShieldFlag(string? country)
     {
         var normalized = country?.Trim().ToUpperInvariant() ?? string.Empty;
-        var asset = normalized switch
-        {
-            "US" => "flag_us.jpg",
-            "GB" => "flag_gb.png",
-            "SG" => "flag_sg.png",
-            "KZ" => "flag_kz.png",
-            "BY" => "flag_by.png",
-            "TR" => "flag_tr.png",
-            "RUDE" => "flag_rude.png",
-            "RUFR" => "flag_rufr.png",
-            "RUNL" => "flag_runl.png",
-            "ARKAD" => "flag_arkad.png",
-            "RUARKAD" => "flag_ruarkad.png",
-            "FI" => "flag_fi.png",
-            "IT" => "flag_it.png",
-            "BE" => "flag_be.png",
-            "AM" => "flag_am.png",
-            "ES" => "flag_es.png",
-            "CZ" => "flag_cz.png",
-            "CH" => "flag_ch.png",
-            "GR" => "flag_gr.png",
-            "GE" => "flag_ge.png",
-            _ => null
-        };
+        var asset = CountryFlag.AssetName(normalized);
         if (asset is not null)
         {
             FlagPath.Fill = new ImageBrush

@@ -8,7 +8,7 @@ namespace SyvoTia.Windows.UI;
 
 /// <summary>
 /// A server's flag for the carousel and the settings list: the image under Assets/Flags where one
-/// exists (the same files the shield uses, MainWindow.ApplyShieldFlag), otherwise the country code.
+/// exists (AssetName, which the shield's flag uses too), otherwise the country code.
 /// </summary>
 internal static class CountryFlag
 {
@@ -41,11 +41,31 @@ internal static class CountryFlag
         };
     }
 
-    private static string? AssetName(string code) => code switch
+    /// <summary>
+    /// The asset file for an upper-case country code, or null where none is shipped.
+    /// </summary>
+    internal static string? AssetName(string code) => code switch
     {
         "US" => "flag_us.jpg",
-        "GB" or "SG" or "KZ" or "BY" or "TR" or "RUDE" or "RUFR" or "RUNL" or "ARKAD" or "RUARKAD" or
-            "FI" or "IT" or "BE" or "AM" or "ES" or "CZ" or "CH" or "GR" or "GE" => $"flag_{code.ToLowerInvariant()}.png",
+        "GB" => "flag_gb.png",
+        "SG" => "flag_sg.png",
+        "KZ" => "flag_kz.png",
+        "BY" => "flag_by.png",
+        "TR" => "flag_tr.png",
+        "RUDE" => "flag_rude.png",
+        "RUFR" => "flag_rufr.png",
+        "RUNL" => "flag_runl.png",
+        "ARKAD" => "flag_arkad.png",
+        "RUARKAD" => "flag_ruarkad.png",
+        "FI" => "flag_fi.png",
+        "IT" => "flag_it.png",
+        "BE" => "flag_be.png",
+        "AM" => "flag_am.png",
+        "ES" => "flag_es.png",
+        "CZ" => "flag_cz.png",
+        "CH" => "flag_ch.png",
+        "GR" => "flag_gr.png",
+        "GE" => "flag_ge.png",
         _ => null
     };
 }
