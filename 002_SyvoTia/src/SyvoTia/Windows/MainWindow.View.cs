@@ -103,6 +103,17 @@ public sealed partial class MainWindow
         ExpiredBuildUpdateButton = new() { Content = "Скачать новую версию" };
     private readonly StackPanel FamilyRoleChoicePanel = new() { Spacing = 8 }, FamilyJoinPanel = new() { Spacing = 6 };
 
+    /// <summary>
+    /// The three pulse-wave groups, each a wide glow, a soft ring and a sharp line: the stroke
+    /// thickness and the peak opacity of each layer.
+    /// </summary>
+    private (Ellipse Wave, ScaleTransform Scale, double Thickness, double Peak)[][] PulseWaveGroups =>
+    [
+        [(WaveOneGlow, WaveOneGlowScale, 14, 0.22), (WaveOneSoft, WaveOneSoftScale, 6, 0.4), (WaveOne, WaveOneScale, 2, 0.85)],
+        [(WaveTwoGlow, WaveTwoGlowScale, 14, 0.22), (WaveTwoSoft, WaveTwoSoftScale, 6, 0.4), (WaveTwo, WaveTwoScale, 2, 0.85)],
+        [(WaveThreeGlow, WaveThreeGlowScale, 14, 0.22), (WaveThreeSoft, WaveThreeSoftScale, 6, 0.4), (WaveThree, WaveThreeScale, 2, 0.85)],
+    ];
+
     private static readonly Color Muted = ColorHelper.FromArgb(255, 181, 186, 214);
     private static readonly Color CardColor = ColorHelper.FromArgb(255, 27, 33, 64);
     private static readonly Color Danger = ColorHelper.FromArgb(255, 255, 139, 131);
@@ -149,12 +160,7 @@ public sealed partial class MainWindow
         var shieldArea = new Grid { Width = 300, Height = 300, Background = Brush(Colors.Transparent), VerticalAlignment = VerticalAlignment.Center };
         shieldArea.Children.Add(new Ellipse { Width = 300, Height = 300, Fill = Radial(AmbientOuterCore, AmbientOuterEdge) });
         shieldArea.Children.Add(new Ellipse { Width = 210, Height = 210, Fill = Radial(AmbientInnerCore, AmbientInnerEdge) });
-        foreach (var (wave, scale, thickness) in new[]
-        {
-            (WaveOneGlow, WaveOneGlowScale, 14.0), (WaveOneSoft, WaveOneSoftScale, 6.0), (WaveOne, WaveOneScale, 2.0),
-            (WaveTwoGlow, WaveTwoGlowScale, 14.0), (WaveTwoSoft, WaveTwoSoftScale, 6.0), (WaveTwo, WaveTwoScale, 2.0),
-            (WaveThreeGlow, WaveThreeGlowScale, 14.0), (WaveThreeSoft, WaveThreeSoftScale, 6.0), (WaveThree, WaveThreeScale, 2.0),
-        })
+        foreach (var (wave, scale, thickness, _) in PulseWaveGroups.SelectMany(group => group))
         {
             wave.Width = wave.Height = 170;
             wave.StrokeThickness = thickness;
@@ -548,16 +554,11 @@ public sealed partial class MainWindow
     private void BuildPulseStoryboard()
     {
         var cycle = TimeSpan.FromMilliseconds(2700);
-        var groups = new[]
-        {
-            new[] { (WaveOneGlow, WaveOneGlowScale, 0.22), (WaveOneSoft, WaveOneSoftScale, 0.4), (WaveOne, WaveOneScale, 0.85) },
-            new[] { (WaveTwoGlow, WaveTwoGlowScale, 0.22), (WaveTwoSoft, WaveTwoSoftScale, 0.4), (WaveTwo, WaveTwoScale, 0.85) },
-            new[] { (WaveThreeGlow, WaveThreeGlowScale, 0.22), (WaveThreeSoft, WaveThreeSoftScale, 0.4), (WaveThree, WaveThreeScale, 0.85) },
-        };
+        var groups = PulseWaveGroups;
         for (var group = 0; group < groups.Length; group++)
         {
             var begin = TimeSpan.FromTicks(cycle.Ticks * group / groups.Length);
-            foreach (var (wave, scale, peak) in groups[group])
+            foreach (var (wave, scale, _, peak) in groups[group])
             {
                 Animate(wave, nameof(UIElement.Opacity), peak, 0, begin, cycle, autoReverse: false);
                 Animate(scale, nameof(ScaleTransform.ScaleX), 0.84, 1.7, begin, cycle, autoReverse: false);
