@@ -58,6 +58,11 @@ internal sealed class BackendClient
     }
 
     /// <summary>
+    /// The device descriptor every request carries, read once.
+    /// </summary>
+    internal string DeviceType => _deviceType;
+
+    /// <summary>
     /// The live account state. A Ready or NoAccess answer is also written to the cache; a device
     /// without an id gets LocalConfigurationError, an unreachable backend NetworkError, and any
     /// other answer ProtocolError.
