@@ -110,6 +110,12 @@ public sealed class BackendStub : IDisposable
     private StubDevice? Root(StubDevice device) =>
         device.RootId is { } rootId && _devices.GetValueOrDefault(rootId) is { Role: "root" } root ? root : null;
 
+    /// <summary>The device whose own promo code this is, if any.</summary>
+    private StubDevice? RefOwner(string? refId) => _devices.Values.FirstOrDefault(other => other.RefId == refId);
+
+    /// <summary>A root device and the children joined to it.</summary>
+    private int FamilySize(StubDevice root) => 1 + _devices.Values.Count(other => other.RootId == root.Id);
+
     private DateOnly? AccessUntil(StubDevice device) => device.Role == "child" ? Root(device)?.PaidUntil : device.PaidUntil;
 
     private bool HasAccess(StubDevice device) => AccessUntil(device) >= Today;
@@ -138,7 +144,7 @@ public sealed class BackendStub : IDisposable
                 ["role"] = device.Role,
                 ["available"] = device.Role != "classic" || access,
                 ["family_ref_id"] = device.Role == "root" ? device.FamilyCode : null,
-                ["total_devices"] = device.Role == "root" ? 1 + _devices.Values.Count(other => other.RootId == device.Id) : null,
+                ["total_devices"] = device.Role == "root" ? FamilySize(device) : null,
                 ["max_devices"] = device.Role == "root" ? MaxFamilyDevices : null,
                 ["broken"] = device.Role == "child" && Root(device) is null
             }
@@ -154,7 +160,7 @@ public sealed class BackendStub : IDisposable
 
     private (int, JsonObject) Promo(StubDevice device, string? code)
     {
-        var owner = _devices.Values.FirstOrDefault(other => other.RefId == code);
+        var owner = RefOwner(code);
         if (owner is null) return Error(409, "invalid_promo");
         if (owner == device) return Error(409, "self_referral");
         if (device.RefIdUsed is not null) return Error(409, "already_used");
@@ -170,7 +176,7 @@ public sealed class BackendStub : IDisposable
         device.Email = email;
         device.TrialUsed = true;
         device.PaidUntil = Today.AddDays(TrialDays);
-        var owner = promo is null ? null : _devices.Values.FirstOrDefault(other => other.RefId == promo);
+        var owner = RefOwner(promo);
         var promoResult = promo is null ? null : owner is null ? "invalid" : owner == device ? "self" : "applied";
         if (promoResult == "applied") UsePromo(device, owner!);
         return (200, new JsonObject
@@ -205,7 +211,7 @@ public sealed class BackendStub : IDisposable
                 var root = _devices.Values.FirstOrDefault(other => other.Role == "root" && other.FamilyCode == code);
                 if (root is null || !HasAccess(root)) return Error(409, "family_code_invalid");
                 if (root == device) return Error(409, "family_self_join_forbidden");
-                if (_devices.Values.Count(other => other.RootId == root.Id) + 1 >= MaxFamilyDevices) return Error(409, "family_limit_reached");
+                if (FamilySize(root) >= MaxFamilyDevices) return Error(409, "family_limit_reached");
                 device.Role = "child";
                 device.RootId = root.Id;
                 break;
