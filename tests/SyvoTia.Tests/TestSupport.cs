@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using SyvoTia.Stubs;
 using SyvoTia.Windows.Bootstrap;
 using SyvoTia.Windows.Config;
+using SyvoTia.Windows.Core;
 using SyvoTia.Windows.Domain;
 
 namespace SyvoTia.Tests;
@@ -40,13 +41,7 @@ internal static class TestSupport
     internal static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
 
     /// <summary>A server that is down: a loopback port nothing listens on.</summary>
-    internal static int ClosedPort()
-    {
-        using var listener = Listening();
-        var port = Port(listener);
-        listener.Stop();
-        return port;
-    }
+    internal static int ClosedPort() => SingBoxEngine.FreeLoopbackPorts(1)[0];
 
     internal static Uri DeadBase() => new($"http://127.0.0.1:{ClosedPort()}/");
 
