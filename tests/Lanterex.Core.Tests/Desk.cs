@@ -125,8 +125,6 @@ internal sealed class FakeMachine : IMachine
         Services[name] = ServiceState.Running;
     }
 
-    public bool IsRunning(string processName) => Running.Contains(processName);
-
     public IReadOnlyList<string> CloseProcesses(IEnumerable<string> processNames, bool kill, TimeSpan timeout)
     {
         var paths = new List<string>();

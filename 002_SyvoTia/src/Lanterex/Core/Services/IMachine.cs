@@ -17,9 +17,6 @@ public interface IMachine
     /// <summary>Запускает службу и ждёт подъёма не дольше <paramref name="timeout"/>.</summary>
     void StartService(string name, TimeSpan timeout);
 
-    /// <summary>true — запущен процесс с таким именем (без .exe).</summary>
-    bool IsRunning(string processName);
-
     /// <summary>
     /// Закрывает процессы с этими именами (kill — сразу, иначе сначала просьба закрыть окно);
     /// возвращает пути программ закрытых процессов.

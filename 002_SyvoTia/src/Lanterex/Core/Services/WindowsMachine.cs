@@ -59,13 +59,6 @@ public sealed class WindowsMachine : IMachine
         sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
     }
 
-    public bool IsRunning(string processName)
-    {
-        var found = OwnSession(processName);
-        foreach (var p in found) p.Dispose();
-        return found.Count > 0;
-    }
-
     /// <summary>
     /// Processes of this session only: on a terminal server each session has its own cash app and
     /// its own agent.
