@@ -165,7 +165,8 @@ public static class SelfInstaller
         logs.SetAccessControl(acl);
     }
 
-    private static bool PathsEqual(string? a, string? b)
+    /// <summary>Both paths given and naming the same file, case ignored.</summary>
+    internal static bool PathsEqual(string? a, string? b)
     {
         try
         {
