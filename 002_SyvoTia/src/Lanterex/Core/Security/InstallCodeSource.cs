@@ -42,7 +42,7 @@ public static class InstallCodeSource
     /// </summary>
     public static string? Read() =>
         FromFileName(Environment.ProcessPath)
-        ?? ReadStored(Path.GetDirectoryName(SelfInstaller.InstalledExe)!);
+        ?? ReadStored(SelfInstaller.InstallDir);
 
     /// <summary>Код из файла <see cref="StoredFileName"/> в папке <paramref name="dir"/>; null — нет или пуст.</summary>
     public static string? ReadStored(string dir)
