@@ -32,13 +32,15 @@ public sealed class EspProbe
     }
 
     /// <summary>Версия установленного ПО по его шаблону имени; "" — версия не указана; null — не установлено.</summary>
-    public string? InstalledVersion(string softwareKey)
+    public string? InstalledVersion(string softwareKey) => InstalledVersion(softwareKey, _machine.InstalledPrograms());
+
+    private string? InstalledVersion(string softwareKey, IReadOnlyList<InstalledProgramDto> programs)
     {
         if (!_config.Software.TryGetValue(softwareKey, out var sw) || sw.NamePattern.Length == 0)
         {
             return null;
         }
-        var program = _machine.InstalledPrograms().FirstOrDefault(p => ProgramNamePattern.Matches(p.Name, sw.NamePattern));
+        var program = programs.FirstOrDefault(p => ProgramNamePattern.Matches(p.Name, sw.NamePattern));
         return program is null ? null : program.Version ?? "";
     }
 
@@ -51,8 +53,10 @@ public sealed class EspProbe
         var d = new EspDiagnostics { CollectedUtc = DateTimeOffset.UtcNow };
         var esmServices = Services("esm", d);
         var lmServices = Services("lmchz", d);
-        var esmVersion = InstalledVersion("esm");
-        var lmVersion = InstalledVersion("lmchz");
+        // One read of the installed programs (the registry on a cash desk) serves both modules.
+        var programs = _machine.InstalledPrograms();
+        var esmVersion = InstalledVersion("esm", programs);
+        var lmVersion = InstalledVersion("lmchz", programs);
         d.EsmInstalled = esmVersion is not null || esmServices.Any(s => s.State != ServiceState.NotFound);
         d.LmChzInstalled = lmVersion is not null || lmServices.Any(s => s.State != ServiceState.NotFound);
         d.LmChzVersion = lmVersion ?? "";
