@@ -65,10 +65,10 @@ internal sealed partial class CashDeskBlocks
         {
             return Result(OperationOutcome.Success, $"Тест: {title} {was} — скачал бы {dist.FileName} и установил бы {target}.");
         }
-        return await InstallAsync(call, dist, title, target, msi, extra, ct);
+        return await InstallAsync(call, dist, key, title, target, msi, extra, ct);
     }
 
-    private async Task<BlockResult> InstallAsync(BlockCall call, Distribution dist, string title, string target, bool msi, string extra, CancellationToken ct)
+    private async Task<BlockResult> InstallAsync(BlockCall call, Distribution dist, string key, string title, string target, bool msi, string extra, CancellationToken ct)
     {
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Lanterex", "dist")).FullName;
         var file = Path.Combine(dir, Path.GetFileName(dist.FileName));
@@ -100,12 +100,12 @@ internal sealed partial class CashDeskBlocks
         {
             Update.UpdateFetcher.SafeDelete(file);
         }
-        var now = _esp.InstalledVersion(call.Param("softwareKey").Trim().ToLowerInvariant());
+        var now = _esp.InstalledVersion(key);
         if (now is null || !IsCurrent(now, target))
         {
             return Result(OperationOutcome.Partial, $"Установщик {title} отработал, но версия {now ?? "не найдена"}, а нужна {target}.");
         }
-        var after = SoftwareCompat.RulesFor(call.Param("softwareKey")).Where(r => r.RequiresSoftware is null).Select(r => " " + r.Note);
+        var after = SoftwareCompat.RulesFor(key).Where(r => r.RequiresSoftware is null).Select(r => " " + r.Note);
         return Result(OperationOutcome.Success, $"{title} {now} установлен." + string.Concat(after));
     }
 
