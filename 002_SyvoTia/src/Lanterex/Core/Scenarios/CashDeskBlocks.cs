@@ -75,7 +75,7 @@ internal sealed partial class CashDeskBlocks
     private async Task<BlockResult> AskCashierAsync(BlockCall call, CancellationToken ct)
     {
         var question = call.Param("question");
-        var choices = call.Param("choices").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var choices = SplitList(call.Param("choices"));
         var fallback = call.Param("defaultAnswer").Trim();
         if (fallback.Length == 0 && choices.Length > 0) fallback = choices[^1];
         if (call.Run.AskCashier is not { } ask)
