@@ -27,7 +27,7 @@ public class RecoveryRunTests
         // With no cashier the questions take their defaults («Нет»), which end at the escalation.
         Assert.Equal(OperationOutcome.NeedsData, result.Outcome);
         // Each row given to the progress window gets its final state under the very same title.
-        Assert.Equal(RecoveryOrchestrator.PlanTitles(request).Order(),
+        Assert.Equal(ScenarioEngine.PlanTitles(RecoveryOrchestrator.Plan(request)!).Order(),
             desk.Progress.Where(e => e.Outcome is not null).Select(e => e.StepTitle).Distinct().Order());
         var text = ResultReporter.ToHumanText(result, "/var/log/lanterex/lanterex-.log");
         Assert.StartsWith("Итог: нужен оператор.\nТест без изменений: ничего не менялось. Не удалось починить автоматически.", text);

@@ -6,6 +6,7 @@ using Lanterex.Core.Config;
 using Lanterex.Core.Kkt;
 using Lanterex.Core.Logging;
 using Lanterex.Core.Orchestration;
+using Lanterex.Core.Scenarios;
 using Lanterex.Core.Security;
 using Lanterex.Core.Services;
 using Serilog;
@@ -118,10 +119,10 @@ public sealed class AppHost : IDisposable
         _session = dialog;
         var title = string.IsNullOrWhiteSpace(doc.CashierTitle) ? doc.Name : doc.CashierTitle;
         SetRunStatus($"идёт починка «{title}»");
-        dialog.SetScenarioMode(RecoveryOrchestrator.Plan(request)?.CashierTitle ?? "");
+        dialog.SetScenarioMode(doc.CashierTitle ?? "");
         // The engine runs a scenario once (no automatic retries): the badge stays hidden.
         dialog.SetAttempt(request.Attempt, 1);
-        dialog.SetServices(RecoveryOrchestrator.PlanTitles(request));
+        dialog.SetServices(ScenarioEngine.PlanTitles(doc));
         dialog.Show();
 
         CommandResult result;

@@ -36,10 +36,6 @@ public sealed class RecoveryOrchestrator
     public static ScenarioDoc? Plan(RecoveryRequest request) =>
         request.Scenario ?? BuiltinScenarios.ById(string.IsNullOrWhiteSpace(request.ScenarioId) ? BuiltinScenarios.TspiotHealId : request.ScenarioId.Trim());
 
-    /// <summary>Названия шагов плана для окна прогресса (RecoveryDialog.SetServices) — как в ProgressEvent.StepTitle.</summary>
-    public static IReadOnlyList<string> PlanTitles(RecoveryRequest request) =>
-        Plan(request) is { } doc ? ScenarioEngine.PlanTitles(doc) : [];
-
     /// <param name="askCashier">Вопрос кассиру (RecoveryDialog.AskCashierAsync); null — ответы по умолчанию, инструкции не показываются.</param>
     public async Task<CommandResult> RunAsync(RecoveryRequest request, IProgress<ProgressEvent>? progress,
         Func<string, string[], string, Task<string>>? askCashier, CancellationToken ct)
