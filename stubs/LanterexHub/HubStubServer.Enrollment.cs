@@ -12,7 +12,6 @@ public sealed partial class HubStubServer
     public const string PendingState = "pending";
     public const string ApprovedState = "approved";
 
-    private readonly object _enrollGate = new();
     private readonly HashSet<string> _codes = new(StringComparer.OrdinalIgnoreCase);
     // Enrolled keys by fingerprint (lower-case hex).
     private readonly Dictionary<string, EnrolledKey> _keys = new();
@@ -31,13 +30,13 @@ public sealed partial class HubStubServer
     /// <summary>The administrator issues a code; one key enrolls with it.</summary>
     public void AddCode(string code)
     {
-        lock (_enrollGate) _codes.Add(code);
+        lock (Gate) _codes.Add(code);
     }
 
     /// <summary>The administrator approves the key with this fingerprint; it gets the next short number.</summary>
     public void Approve(string fingerprint)
     {
-        lock (_enrollGate)
+        lock (Gate)
         {
             var key = _keys[fingerprint.ToLowerInvariant()];
             if (key.ShortId == 0) key.ShortId = ++_lastShortId;
@@ -47,12 +46,13 @@ public sealed partial class HubStubServer
     /// <summary>The next enrollment is refused with this <see cref="DeviceEnrollRefusal"/> code.</summary>
     public void SetRefusal(string refusal)
     {
-        lock (_enrollGate) _nextRefusal = refusal;
+        lock (Gate) _nextRefusal = refusal;
     }
 
     partial void MapEnrollment() =>
         Map("POST", "/api/device/enroll", request => Enroll(ReadBody<DeviceEnrollRequest>(request)));
 
+    // Runs under Gate, as every handler of LoopbackServer does.
     private (int Status, object? Body) Enroll(DeviceEnrollRequest? request)
     {
         if (request is null || string.IsNullOrWhiteSpace(request.Code) || string.IsNullOrWhiteSpace(request.AgentId)
@@ -61,31 +61,28 @@ public sealed partial class HubStubServer
             return Refused(DeviceEnrollRefusal.Invalid, "The public key is not a valid key or does not match the fingerprint.", 400);
         }
         var fingerprint = request.Fingerprint.ToLowerInvariant();
-        lock (_enrollGate)
+        if (_nextRefusal is { } forced)
         {
-            if (_nextRefusal is { } forced)
-            {
-                _nextRefusal = null;
-                return Refused(forced, "Refused by the hub.");
-            }
-            if (_keys.TryGetValue(fingerprint, out var known))
-            {
-                // A known key asks again with its own code: the answer is its current state.
-                if (known.AgentId != request.AgentId) return Refused(DeviceEnrollRefusal.FingerprintShared, "The key belongs to another agent.");
-                if (!known.Code.Equals(request.Code, StringComparison.OrdinalIgnoreCase)) return Refused(DeviceEnrollRefusal.Code, "Not the code this key enrolled with.");
-                return (200, Accepted(fingerprint, known));
-            }
-            if (!_codes.Remove(request.Code))
-            {
-                var holder = _keys.Values.FirstOrDefault(k => k.Code.Equals(request.Code, StringComparison.OrdinalIgnoreCase));
-                return holder is { ShortId: 0 }
-                    ? Refused(DeviceEnrollRefusal.PendingOther, "Another key waits for approval with this code.")
-                    : Refused(DeviceEnrollRefusal.Code, "Unknown or used code.");
-            }
-            var key = new EnrolledKey(request.AgentId, request.Code, ++_lastNumber);
-            _keys[fingerprint] = key;
-            return (200, Accepted(fingerprint, key));
+            _nextRefusal = null;
+            return Refused(forced, "Refused by the hub.");
         }
+        if (_keys.TryGetValue(fingerprint, out var known))
+        {
+            // A known key asks again with its own code: the answer is its current state.
+            if (known.AgentId != request.AgentId) return Refused(DeviceEnrollRefusal.FingerprintShared, "The key belongs to another agent.");
+            if (!known.Code.Equals(request.Code, StringComparison.OrdinalIgnoreCase)) return Refused(DeviceEnrollRefusal.Code, "Not the code this key enrolled with.");
+            return (200, Accepted(fingerprint, known));
+        }
+        if (!_codes.Remove(request.Code))
+        {
+            var holder = _keys.Values.FirstOrDefault(k => k.Code.Equals(request.Code, StringComparison.OrdinalIgnoreCase));
+            return holder is { ShortId: 0 }
+                ? Refused(DeviceEnrollRefusal.PendingOther, "Another key waits for approval with this code.")
+                : Refused(DeviceEnrollRefusal.Code, "Unknown or used code.");
+        }
+        var key = new EnrolledKey(request.AgentId, request.Code, ++_lastNumber);
+        _keys[fingerprint] = key;
+        return (200, Accepted(fingerprint, key));
     }
 
     private static DeviceEnrollReply Accepted(string fingerprint, EnrolledKey key) => new()
