@@ -155,12 +155,13 @@ public sealed class WindowsMachine : IMachine
             {
                 using var key = uninstall.OpenSubKey(sub);
                 if (key?.GetValue("DisplayName") is not string name || name.Trim().Length == 0) continue;
+                var version = key.GetValue("DisplayVersion") as string;
                 // The 32-bit view of a 32-bit system repeats the 64-bit one.
-                if (list.Any(x => x.Name == name && x.Version == key.GetValue("DisplayVersion") as string)) continue;
+                if (list.Any(x => x.Name == name && x.Version == version)) continue;
                 list.Add(new InstalledProgramDto
                 {
                     Name = name.Trim(),
-                    Version = key.GetValue("DisplayVersion") as string,
+                    Version = version,
                     Publisher = key.GetValue("Publisher") as string,
                 });
             }
