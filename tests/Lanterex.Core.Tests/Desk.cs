@@ -102,6 +102,7 @@ internal sealed class FakeMachine : IMachine
     public Func<string, string, int> Installer = (_, _) => 0;
     public event Action<string>? Closed;
     public event Action<string>? Started;
+    public event Action<string>? Stopped;
 
     public void Install(string name, string version)
     {
@@ -116,6 +117,7 @@ internal sealed class FakeMachine : IMachine
     {
         Log.Add("stop " + name);
         Services[name] = ServiceState.Stopped;
+        Stopped?.Invoke(name);
     }
 
     public void StartService(string name, TimeSpan timeout)

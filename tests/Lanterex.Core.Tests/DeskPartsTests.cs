@@ -42,6 +42,23 @@ public class DeskPartsTests
             rows.Select(r => (r.Name, r.State)));
     }
 
+    [Fact]
+    public async Task RestartStopsNothingOnAnEarlyCancelAndStartsAgainWhatItStopped()
+    {
+        var machine = new FakeMachine { Services = { ["esm-cm"] = ServiceState.Running, ["orchestrator"] = ServiceState.Running } };
+        var restart = new ServiceRestartManager(new AppConfig { Services = { Groups = { ["esm"] = ["esm-cm", "orchestrator"] } } }, machine);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => restart.RestartAsync(["esm-cm", "orchestrator"], new CancellationToken(true)));
+        Assert.Empty(machine.Log);
+
+        using var cts = new CancellationTokenSource();
+        machine.Stopped += _ => cts.Cancel();
+        var (outcome, _) = await restart.RestartAsync(["esm-cm", "orchestrator"], cts.Token);
+
+        Assert.Equal(OperationOutcome.Success, outcome);
+        Assert.Equal(["stop orchestrator", "stop esm-cm", "start esm-cm", "start orchestrator"], machine.Log);
+    }
+
     [Theory]
     [InlineData("Технические работы с кассовым аппаратом: касса будет недоступна.", "Технические работы с кассовым аппаратом", "Касса будет недоступна.")]
     [InlineData("Готово. Спасибо!", "Готово.", "Спасибо!")]

@@ -109,6 +109,7 @@ public class RecoveryRunTests
     [InlineData("current", OperationOutcome.Success, "Готово. МойАссистент обновлён")]
     [InlineData("no-target", OperationOutcome.NeedsData, "Не удалось обновить МойАссистент")]
     [InlineData("no-distribution", OperationOutcome.NeedsData, "Не удалось обновить МойАссистент")]
+    [InlineData("installer-fails", OperationOutcome.NeedsData, "Не удалось обновить МойАссистент")]
     public async Task MyAssistantUpdateGoesToTheHubsTarget(string state, OperationOutcome outcome, string summary)
     {
         using var desk = new Desk();
@@ -118,14 +119,14 @@ public class RecoveryRunTests
         desk.Machine.Installer = (_, _) =>
         {
             desk.Machine.Install("МойАссистент", "2.0.0");
-            return 0;
+            return state == "installer-fails" ? 1603 : 0;
         };
 
         var result = await desk.RunAsync(BuiltinScenarios.MyAssistantUpdateId);
 
         Assert.Equal(outcome, result.Outcome);
         Assert.StartsWith(summary, result.Summary);
-        if (state == "old") Assert.Matches("^run .+/ma-setup.exe /S$", desk.Machine.Log.Single());
+        if (state is "old" or "installer-fails") Assert.Matches("^run .+/ma-setup.exe /S$", desk.Machine.Log.Single());
         else Assert.Empty(desk.Machine.Log);
     }
 
@@ -173,8 +174,8 @@ public class RecoveryRunTests
     [Theory]
     [InlineData("receipt-open", OperationOutcome.Blocked, "Касса занята: открыт чек.")]
     [InlineData("service-hangs", OperationOutcome.Partial, "Не поднялись службы: orchestrator")]
-    [InlineData("lm-old-esm", OperationOutcome.Blocked, "Установка заблокирована: ЛМ ЧЗ требует ЕСМ ≥ 1.6.3.2")]
-    [InlineData("lm-unregistered", OperationOutcome.Blocked, "Установка заблокирована:")]
+    [InlineData("lm-old-esm", OperationOutcome.NeedsData, "Установка заблокирована: ЛМ ЧЗ требует ЕСМ ≥ 1.6.3.2")]
+    [InlineData("lm-unregistered", OperationOutcome.NeedsData, "Установка заблокирована:")]
     [InlineData("lm-no-pair", OperationOutcome.NeedsData, "На сервере нет кредов ЛМ ЧЗ")]
     [InlineData("lm-bad-pair", OperationOutcome.NeedsData, "Эту пару нельзя записать")]
     [InlineData("lm-pair", OperationOutcome.Success, "ЛМ ЧЗ 2.1.0 установлен.")]
@@ -208,7 +209,7 @@ public class RecoveryRunTests
 
         Assert.Equal(outcome, result.Outcome);
         Assert.StartsWith(message, result.Summary);
-        if (outcome == OperationOutcome.Blocked) Assert.Empty(desk.Machine.Log);
+        if (outcome is OperationOutcome.Blocked or OperationOutcome.NeedsData) Assert.Empty(desk.Machine.Log);
         if (state == "lm-pair") Assert.EndsWith("/qn /norestart USER=kassa1 PASS=p:w", desk.Machine.Log.Single());
     }
 

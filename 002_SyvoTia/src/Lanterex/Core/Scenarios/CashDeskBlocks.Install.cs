@@ -12,7 +12,7 @@ internal sealed partial class CashDeskBlocks
 
     /// <summary>
     /// install-or-update: ставит ПО до целевой версии с сервера, только если его нет или оно старее;
-    /// нет цели, дистрибутива или кредов — сигнал call-operator.
+    /// нет цели, дистрибутива или кредов, установка отказана или не удалась — сигнал call-operator.
     /// </summary>
     private async Task<BlockResult> InstallOrUpdateAsync(BlockCall call, CancellationToken ct)
     {
@@ -36,7 +36,7 @@ internal sealed partial class CashDeskBlocks
             // the working offline base.
             if (tooOld || (rule.RequiresSoftware == "esm" && await _esp.EsmRegStateAsync(ct) != EspProbe.RegStateConfigured))
             {
-                return Result(OperationOutcome.Blocked, "Установка заблокирована: " + rule.Note);
+                return Result(OperationOutcome.NeedsData, "Установка заблокирована: " + rule.Note, CallOperator);
             }
         }
         // Credentials are the ЛМ ЧЗ pair only; other software ignores secretsRef.
@@ -58,7 +58,7 @@ internal sealed partial class CashDeskBlocks
         var extra = string.Join(' ', new[] { dist.Arguments, sw?.MsiArguments ?? "" }.Where(a => a.Trim().Length > 0));
         if (msi && !MsiInstallArguments.TryValidate(extra, out var argsError))
         {
-            return Result(OperationOutcome.Failed, $"Аргументы установки {title}: {argsError}.");
+            return Result(OperationOutcome.Failed, $"Аргументы установки {title}: {argsError}.", CallOperator);
         }
         var was = installed is null ? "не установлен" : installed.Length == 0 ? "версия неизвестна" : installed;
         if (call.Run.DryRun)
@@ -78,7 +78,7 @@ internal sealed partial class CashDeskBlocks
             await _hub.DownloadAsync(dist, file, ct);
             if (!string.Equals(Update.UpdateFetcher.Sha256File(file), dist.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                return Result(OperationOutcome.Failed, $"Файл {dist.FileName} скачан с ошибкой (не сходится SHA-256) — установка не запускалась.");
+                return Result(OperationOutcome.Failed, $"Файл {dist.FileName} скачан с ошибкой (не сходится SHA-256) — установка не запускалась.", CallOperator);
             }
             if (dist.Secret is { } pair)
             {
@@ -93,7 +93,7 @@ internal sealed partial class CashDeskBlocks
             // 3010: installed, a reboot finishes it.
             if (code is not (0 or 3010))
             {
-                return Result(OperationOutcome.Failed, $"Установщик {title} завершился с кодом {code}.");
+                return Result(OperationOutcome.Failed, $"Установщик {title} завершился с кодом {code}.", CallOperator);
             }
         }
         finally
@@ -103,7 +103,7 @@ internal sealed partial class CashDeskBlocks
         var now = _esp.InstalledVersion(key);
         if (now is null || !IsCurrent(now, target))
         {
-            return Result(OperationOutcome.Partial, $"Установщик {title} отработал, но версия {now ?? "не найдена"}, а нужна {target}.");
+            return Result(OperationOutcome.Partial, $"Установщик {title} отработал, но версия {now ?? "не найдена"}, а нужна {target}.", CallOperator);
         }
         var after = SoftwareCompat.RulesFor(key).Where(r => r.RequiresSoftware is null).Select(r => " " + r.Note);
         return Result(OperationOutcome.Success, $"{title} {now} установлен." + string.Concat(after));

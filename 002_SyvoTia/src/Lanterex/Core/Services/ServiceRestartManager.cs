@@ -43,9 +43,10 @@ public sealed class ServiceRestartManager
         await Task.Run(() =>
         {
             var wait = TimeSpan.FromSeconds(Math.Max(1, _settings.StartWaitSeconds));
+            // A cancel before the first stop stops nothing; once stopping has begun, the group is started again.
+            ct.ThrowIfCancellationRequested();
             foreach (var name in Enumerable.Reverse(present))
             {
-                ct.ThrowIfCancellationRequested();
                 try { _machine.StopService(name, wait); }
                 catch (Exception ex) { problems.Add($"{name}: не остановилась ({ex.Message})"); }
             }
@@ -54,7 +55,6 @@ public sealed class ServiceRestartManager
             var clock = Stopwatch.StartNew();
             foreach (var name in present)
             {
-                ct.ThrowIfCancellationRequested();
                 var left = wait - clock.Elapsed;
                 try { _machine.StartService(name, left > TimeSpan.FromSeconds(1) ? left : TimeSpan.FromSeconds(1)); }
                 catch (Exception ex) { problems.Add($"{name}: не запустилась ({ex.Message})"); }
