@@ -1,6 +1,6 @@
 // STAND-IN helper: a small JSON server on 127.0.0.1 for the stand-ins (the hub's HubStubServer, the
-// cash desk's KktDeviceServer and MarkingModuleServer), compiled into each stand-in project. Routes
-// are exact method + path pairs.
+// cash desk's KktDeviceServer and MarkingModuleServer, SyvoTia's BackendStub), compiled into each
+// stand-in project. Routes are exact method + path pairs.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -3,36 +3,40 @@
 // (Bootstrap/BackendClient.cs): /api/auth, /api/payment, /api/promo, /api/email, /api/family.
 // Every device starts unpaid: no subscription and no trial. Only a test's own call gives access
 // (Grant), enables trials (TrialDays) or sets a device's fields (Device). A payment is only
-// started, never completed.
+// started, never completed. It is served by the shared LoopbackServer (a free loopback port; a
+// request it cannot read gets 400).
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Lanterex.Stubs;
 
 namespace SyvoTia.Stubs;
 
-public sealed class BackendStub : IDisposable
+public sealed class BackendStub : LoopbackServer
 {
     public const int PromoDays = 7;
     public const int MaxFamilyDevices = 5;
 
-    private readonly HttpListener _listener = new();
     private readonly Dictionary<string, StubDevice> _devices = new();
-    private readonly object _gate = new();
 
-    private BackendStub(int port)
+    public BackendStub() : base(0)
     {
-        BaseUri = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(BaseUri.AbsoluteUri);
-        _listener.Start();
-        _ = ServeAsync();
+        foreach (var path in new[] { "/api/auth", "/api/payment", "/api/promo", "/api/email", "/api/family" })
+            Map("POST", path, request => Answer(path, ReadBody<JsonObject>(request)));
     }
-
-    public Uri BaseUri { get; }
 
     /// <summary>The server catalog every device gets, as JSON objects of the contract.</summary>
     public JsonArray Servers { get; set; } = [];
+
+    /// <summary>The landing page, the Telegram channel and the Windows update the auth answer carries; none until a test sets them.</summary>
+    public string? LandingUrl { get; set; }
+    public string? TelegramChannelUrl { get; set; }
+    public int? WindowsLatestBuild { get; set; }
+    public string? WindowsUrl { get; set; }
+
+    /// <summary>The build status of the auth answer: "active", "inactive" or "expired".</summary>
+    public string BuildStatus { get; set; } = "active";
 
     /// <summary>Trial days an e-mail registration grants; 0 (the default) grants none.</summary>
     public int TrialDays { get; set; }
@@ -40,22 +44,9 @@ public sealed class BackendStub : IDisposable
     /// <summary>The request body last received, for checking what the client sent.</summary>
     public JsonObject? LastRequest { get; private set; }
 
-    public static BackendStub Start()
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            try { return new BackendStub(port); }
-            catch (HttpListenerException) when (attempt < 5) { }
-        }
-    }
-
     public StubDevice Device(string id)
     {
-        lock (_gate)
+        lock (Gate)
         {
             if (!_devices.TryGetValue(id, out var device))
                 _devices[id] = device = new StubDevice(id, Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(id)))[..4]);
@@ -66,43 +57,26 @@ public sealed class BackendStub : IDisposable
     public void Grant(string deviceId, int days)
     {
         var device = Device(deviceId);
-        lock (_gate) device.PaidUntil = Today.AddDays(days);
+        lock (Gate) device.PaidUntil = Today.AddDays(days);
     }
-
-    public void Dispose() => _listener.Close();
 
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.UtcNow);
 
-    private async Task ServeAsync()
+    /// <summary>One call of the contract; a body that is no JSON object is unreadable, a field of another type is absent.</summary>
+    private (int, JsonObject) Answer(string path, JsonObject? request)
     {
-        while (_listener.IsListening)
+        if (request is null) return Error(400, "invalid_request");
+        LastRequest = request;
+        string? Text(string name) => request[name] is JsonValue value && value.TryGetValue(out string? text) ? text : null;
+        var device = Text("device_id") is { Length: > 0 } id ? Device(id) : null;
+        return device is null ? Error(400, "device_required") : path switch
         {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException) { return; }
-            using var reader = new StreamReader(context.Request.InputStream);
-            var request = JsonNode.Parse(await reader.ReadToEndAsync()) as JsonObject ?? [];
-            int status;
-            JsonObject reply;
-            lock (_gate)
-            {
-                LastRequest = request;
-                var device = (string?)request["device_id"] is { Length: > 0 } id ? Device(id) : null;
-                (status, reply) = device is null ? Error(400, "device_required") : context.Request.Url!.AbsolutePath switch
-                {
-                    "/api/auth" => (200, Auth(device)),
-                    "/api/payment" => Payment(device, (int?)request["months"]),
-                    "/api/promo" => Promo(device, (string?)request["code"]),
-                    "/api/email" => Email(device, (string?)request["email"], (string?)request["promo"]),
-                    "/api/family" => Family(device, (string?)request["action"], (string?)request["code"]),
-                    _ => Error(404, "not_found")
-                };
-            }
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply.ToJsonString()));
-            context.Response.Close();
-        }
+            "/api/auth" => (200, Auth(device)),
+            "/api/payment" => Payment(device, request["months"] is JsonValue months && months.TryGetValue(out int count) ? count : null),
+            "/api/promo" => Promo(device, Text("code")),
+            "/api/email" => Email(device, Text("email"), Text("promo")),
+            _ => Family(device, Text("action"), Text("code"))
+        };
     }
 
     private static (int, JsonObject) Error(int status, string code) => (status, new JsonObject { ["error"] = code });
@@ -133,7 +107,11 @@ public sealed class BackendStub : IDisposable
             ["my_ref_id"] = device.RefId,
             ["ref_id_used"] = device.RefIdUsed,
             ["ref_uses_count"] = device.RefUses,
-            ["build_status"] = "active",
+            ["landing_url"] = LandingUrl,
+            ["telegram_channel_url"] = TelegramChannelUrl,
+            ["windows_latest_build"] = WindowsLatestBuild,
+            ["windows_url"] = WindowsUrl,
+            ["build_status"] = BuildStatus,
             ["discount_final"] = 0,
             ["renewal_options"] = new JsonArray(
                 new JsonObject { ["months"] = 12, ["amount"] = 1800.00m, ["list_amount"] = 2400.00m, ["period_discount"] = 25 },
@@ -210,7 +188,6 @@ public sealed class BackendStub : IDisposable
             case "join" when device.Role == "classic":
                 var root = _devices.Values.FirstOrDefault(other => other.Role == "root" && other.FamilyCode == code);
                 if (root is null || !HasAccess(root)) return Error(409, "family_code_invalid");
-                if (root == device) return Error(409, "family_self_join_forbidden");
                 if (FamilySize(root) >= MaxFamilyDevices) return Error(409, "family_limit_reached");
                 device.Role = "child";
                 device.RootId = root.Id;

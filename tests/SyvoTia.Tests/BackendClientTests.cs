@@ -41,6 +41,20 @@ public class BackendClientTests
     }
 
     [Fact]
+    public async Task Bootstrap_carries_the_landing_telegram_and_update_links_and_the_build_status()
+    {
+        using var stub = StubWithServers();
+        (stub.LandingUrl, stub.TelegramChannelUrl, stub.WindowsUrl) = ("https://example.com/", "https://t.me/syvotia", "https://example.com/win.exe");
+        (stub.WindowsLatestBuild, stub.BuildStatus) = (41, "expired");
+
+        var result = await Client(stub, "device-6").BootstrapAsync(default);
+
+        Assert.Equal(("https://example.com/", "https://t.me/syvotia", "https://example.com/win.exe", 41, WindowsBuildStatus.Expired),
+            (result.LandingUri?.AbsoluteUri, result.TelegramChannelUri?.AbsoluteUri, result.WindowsDownloadUri?.AbsoluteUri,
+                result.WindowsLatestBuildNumber, result.BuildStatus));
+    }
+
+    [Fact]
     public async Task Requests_take_the_fallback_route_when_the_primary_fails_and_bootstrap_reports_why_it_has_no_answer()
     {
         using var stub = StubWithServers();
@@ -90,6 +104,8 @@ public class BackendClientTests
         var started = Assert.IsType<PaymentResult.ConfirmationUri>(await payment.BeginAsync(3, default));
         Assert.StartsWith(new Uri(stub.BaseUri, "pay/").AbsoluteUri, started.Value.AbsoluteUri);
         Assert.Equal(3, (int?)stub.LastRequest!["months"]);
+        // The window opens the page in the browser; the stand-in goes on serving after that GET.
+        using (var browser = new HttpClient { Timeout = TimeSpan.FromSeconds(10) }) await browser.GetAsync(started.Value);
         Assert.Equal(BootstrapState.NoAccess, (await client.BootstrapAsync(default)).State);
         Assert.IsType<PaymentResult.Failed>(await new PaymentClient(Client(stub, "device-4", DeadBase(), DeadBase())).BeginAsync(3, default));
     }

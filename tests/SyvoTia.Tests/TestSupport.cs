@@ -50,7 +50,8 @@ internal static class TestSupport
 
     internal static BackendStub StubWithServers()
     {
-        var stub = BackendStub.Start();
+        var stub = new BackendStub();
+        stub.Start();
         stub.Servers =
         [
             new JsonObject
