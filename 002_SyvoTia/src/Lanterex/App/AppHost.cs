@@ -34,7 +34,6 @@ public sealed class AppHost : IDisposable
     private readonly IReadOnlyList<ScenarioDoc> _buttonScenarios;
 
     private System.Windows.Forms.NotifyIcon? _tray;
-    private RepairButtonWindow? _button;
     private DetailsWindow? _details;
     /// <summary>The dialog of the running repair session; null — no session runs.</summary>
     private RecoveryDialog? _session;
@@ -77,8 +76,7 @@ public sealed class AppHost : IDisposable
             Visible = true,
         };
 
-        _button = new RepairButtonWindow(OnRepairButton);
-        _button.Show();
+        new RepairButtonWindow(OnRepairButton).Show();
 
         _ = StartWallpaperAsync();
     }
@@ -204,12 +202,6 @@ public sealed class AppHost : IDisposable
             _tray.Visible = false;
             _tray.Dispose();
         }
-        if (_button is not null)
-        {
-            try { _button.CloseForGood(); } catch (InvalidOperationException) { /* уже закрыто */ }
-        }
-        CloseQuietly(_details);
-        _cashier.CloseAll();
         if (_wallpaper is not null)
         {
             try

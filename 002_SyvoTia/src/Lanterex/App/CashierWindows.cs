@@ -10,7 +10,6 @@ namespace Lanterex.App;
 internal sealed class CashierWindows : ICashierUi
 {
     private readonly Dispatcher _ui;
-    private CashierConsentBanner? _consent;
     private CashierBanner? _banner;
 
     public CashierWindows(Dispatcher ui)
@@ -26,7 +25,6 @@ internal sealed class CashierWindows : ICashierUi
             var window = new CashierConsentBanner();
             window.SetMessage(message);
             window.Show();
-            _consent = window;
             return window;
         });
         // A cancelled run takes the question away; its answer is then not awaited.
@@ -50,11 +48,4 @@ internal sealed class CashierWindows : ICashierUi
     });
 
     public void CloseBanner() => _ui.Invoke(() => AppHost.CloseQuietly(_banner));
-
-    /// <summary>Закрывает оба окна (агент выключается).</summary>
-    public void CloseAll()
-    {
-        AppHost.CloseQuietly(_consent);
-        AppHost.CloseQuietly(_banner);
-    }
 }

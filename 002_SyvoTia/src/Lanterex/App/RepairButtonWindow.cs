@@ -9,8 +9,6 @@ namespace Lanterex.App;
 /// </summary>
 internal sealed class RepairButtonWindow : Window
 {
-    private bool _closing;
-
     public RepairButtonWindow(Action onPress)
     {
         var button = new Button
@@ -37,14 +35,5 @@ internal sealed class RepairButtonWindow : Window
             Left = wa.Left + (wa.Width - ActualWidth) / 2;
             Top = wa.Top;
         };
-        // Alt+F4 would leave the desk without its button until the next start; only the host closes it.
-        Closing += (_, e) => e.Cancel = !_closing;
-    }
-
-    /// <summary>Закрыть кнопку (агент выключается).</summary>
-    public void CloseForGood()
-    {
-        _closing = true;
-        Close();
     }
 }
