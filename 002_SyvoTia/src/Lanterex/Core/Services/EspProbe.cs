@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Lanterex.Contracts;
 using Lanterex.Core.Config;
@@ -46,26 +45,21 @@ public sealed class EspProbe
 
     /// <summary>regState ЕСМ с его локального адреса; null — ЕСМ не ответил.</summary>
     public async Task<int?> EsmRegStateAsync(CancellationToken ct) =>
-        (await ReadAsync<EsmStatus>(_config.Marking.EsmStatusUrl, new EspDiagnostics(), ct))?.RegState;
+        (await ReadAsync<EsmStatus>(_config.Marking.EsmStatusUrl, ct))?.RegState;
 
     public async Task<EspReport> CollectAsync(IReadOnlyDictionary<string, string> targets, CancellationToken ct)
     {
         var d = new EspDiagnostics { CollectedUtc = DateTimeOffset.UtcNow };
-        var esmServices = Services("esm", d);
-        var lmServices = Services("lmchz", d);
+        var esmServices = Services("esm");
+        var lmServices = Services("lmchz");
         // One read of the installed programs (the registry on a cash desk) serves both modules.
         var programs = _machine.InstalledPrograms();
         var esmVersion = InstalledVersion("esm", programs);
         var lmVersion = InstalledVersion("lmchz", programs);
         d.EsmInstalled = esmVersion is not null || esmServices.Any(s => s.State != ServiceState.NotFound);
         d.LmChzInstalled = lmVersion is not null || lmServices.Any(s => s.State != ServiceState.NotFound);
-        d.LmChzVersion = lmVersion ?? "";
-        var esm = d.EsmInstalled == true ? await ReadAsync<EsmStatus>(_config.Marking.EsmStatusUrl, d, ct) : null;
-        var lm = d.LmChzInstalled == true ? await ReadAsync<LmStatus>(_config.Marking.LmChzStatusUrl, d, ct) : null;
-        d.EsmRegisteredState = esm is null ? null : esm.RegState == RegStateConfigured;
-        d.EsmLicenseUntil = esm?.LicenseUntil;
-        d.LmChzDbReady = lm?.DbReady;
-        d.LmChzDbText = lm?.Status ?? "";
+        var esm = d.EsmInstalled == true ? await ReadAsync<EsmStatus>(_config.Marking.EsmStatusUrl, ct) : null;
+        var lm = d.LmChzInstalled == true ? await ReadAsync<LmStatus>(_config.Marking.LmChzStatusUrl, ct) : null;
 
         var esmOutdated = Outdated(esmVersion, targets, "esm");
         var lmOutdated = Outdated(lmVersion, targets, "lmchz");
@@ -94,53 +88,35 @@ public sealed class EspProbe
             if (lmOutdated) Verdict("degraded", $"ЛМ ЧЗ {lmVersion} устарел (нужна {targets["lmchz"]})");
         }
         var health = d.Verdicts.Any(v => v.Severity == "bad") ? "down" : d.Verdicts.Count > 0 ? "degraded" : "ok";
-        d.Health = health == "ok" ? "ok" : "needs-attention";
         d.HealthReason = health == "ok"
             ? "Службы ЕСМ и ЛМ ЧЗ работают, ТС ПИоТ настроена."
             : string.Join("; ", d.Verdicts.Select(v => v.Title)) + ".";
         return new EspReport(d, health, d.EsmInstalled != true, esmOutdated, d.LmChzInstalled != true, lmOutdated, esm?.RegState);
     }
 
-    private List<EspServiceInfo> Services(string group, EspDiagnostics d)
-    {
-        var names = _config.Services.Groups.GetValueOrDefault(group) ?? [];
-        var list = names.Select(_machine.QueryService)
-            .Select(s => new EspServiceInfo { Name = s.Name, DisplayName = s.DisplayName, State = s.State, InWhitelist = true })
-            .ToList();
-        d.Services.AddRange(list);
-        return list;
-    }
+    private List<ServiceStatusDto> Services(string group) =>
+        (_config.Services.Groups.GetValueOrDefault(group) ?? []).Select(_machine.QueryService).ToList();
 
     /// <summary>An installed version below the hub's target; an unknown target or version is not outdated.</summary>
     private static bool Outdated(string? installed, IReadOnlyDictionary<string, string> targets, string key) =>
         !string.IsNullOrEmpty(installed) && targets.TryGetValue(key, out var target) && VersionText.Compare(installed, target) < 0;
 
-    private async Task<T?> ReadAsync<T>(string url, EspDiagnostics d, CancellationToken ct) where T : class
+    private async Task<T?> ReadAsync<T>(string url, CancellationToken ct) where T : class
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
             return null;
         }
-        var probe = new EspHttpProbe { Url = url };
-        d.HttpProbes.Add(probe);
-        var clock = Stopwatch.StartNew();
         try
         {
             using var response = await _http.GetAsync(uri, ct);
-            probe.StatusCode = (int)response.StatusCode;
             var body = await response.Content.ReadAsStringAsync(ct);
-            probe.BodySnippet = body.Length > 200 ? body[..200] : body;
             return response.IsSuccessStatusCode ? JsonSerializer.Deserialize<T>(body, Json) : null;
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException
                                    || (ex is TaskCanceledException && !ct.IsCancellationRequested))
         {
-            probe.Error = ex.Message;
             return null;
-        }
-        finally
-        {
-            probe.ElapsedMs = clock.ElapsedMilliseconds;
         }
     }
 

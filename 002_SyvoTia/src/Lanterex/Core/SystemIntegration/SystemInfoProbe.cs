@@ -9,18 +9,10 @@ namespace Lanterex.Core.SystemIntegrationNs;
 /// <summary>Сведения о компьютере — для надписи на обоях и для сервера.</summary>
 public static class SystemInfoProbe
 {
-    /// <summary>ОС, процессор, память и время работы этого компьютера.</summary>
+    /// <summary>ОС этого компьютера.</summary>
     public static InventoryDto Collect()
     {
-        var info = new InventoryDto
-        {
-            Os = RuntimeInformation.OSDescription,
-            Os64 = Environment.Is64BitOperatingSystem,
-            Cpu = $"{RuntimeInformation.OSArchitecture}, ядер: {Environment.ProcessorCount}",
-            RamTotalMb = (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024)),
-            UptimeHours = Math.Round(Environment.TickCount64 / 3_600_000.0, 1),
-            CollectedUtc = DateTimeOffset.UtcNow,
-        };
+        var info = new InventoryDto { Os = RuntimeInformation.OSDescription };
         if (OperatingSystem.IsWindows())
         {
             try
@@ -28,12 +20,6 @@ public static class SystemInfoProbe
                 using var nt = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
                 info.OsCaption = nt?.GetValue("ProductName") as string;
                 info.OsDisplayVersion = nt?.GetValue("DisplayVersion") as string;
-                info.OsBuild = nt?.GetValue("CurrentBuild") as string;
-                using var cpu = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
-                if (cpu?.GetValue("ProcessorNameString") is string name && name.Trim().Length > 0)
-                {
-                    info.Cpu = name.Trim();
-                }
             }
             catch
             {
