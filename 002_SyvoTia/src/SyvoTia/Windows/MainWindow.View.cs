@@ -284,7 +284,7 @@ public sealed partial class MainWindow
         SubscriptionDaysPanel.Children.Add(SubscriptionDaysWordTextBlock);
         SubscriptionRefreshProgress.Width = SubscriptionRefreshProgress.Height = 20;
         SubscriptionStatusCard.Content = Columns(icon, Stack(2, SubscriptionTitleTextBlock, SubscriptionDaysPanel), SubscriptionRefreshProgress);
-        Card(SubscriptionStatusCard).Click += SubscriptionActionButton_Click;
+        StyleAsCard(SubscriptionStatusCard).Click += SubscriptionActionButton_Click;
 
         // The description doubles as the way to registration ("Укажите email…").
         var description = Chromeless(new Button { Content = Wrap(SubscriptionDescriptionTextBlock, 13, Muted) });
@@ -306,7 +306,7 @@ public sealed partial class MainWindow
         pulse.Children.Add(new FontIcon { Glyph = "\uE896", FontSize = 16 });
         SubscriptionUpdateProgress.Width = SubscriptionUpdateProgress.Height = 20;
         SubscriptionUpdateButton.Content = Row(pulse, new TextBlock { Text = "Доступна новая версия", VerticalAlignment = VerticalAlignment.Center }, SubscriptionUpdateProgress);
-        Card(SubscriptionUpdateButton).Visibility = Visibility.Collapsed;
+        StyleAsCard(SubscriptionUpdateButton).Visibility = Visibility.Collapsed;
         SubscriptionUpdateButton.Click += UpdateButton_Click;
 
         RenewalCard(SubscriptionRenew12Button, "12 месяцев", SubscriptionRenew12AmountTextBlock, SubscriptionRenew12ListAmountTextBlock, SubscriptionRenew12PeriodDiscountTextBlock).Click += SubscriptionRenew12_Click;
@@ -332,7 +332,7 @@ public sealed partial class MainWindow
         FamilyCodeTextBlock.FontWeight = FontWeights.Bold;
         FamilyCodeTextBlock.Foreground = shimmer;
         FamilyCodeCard.Content = Stack(2, Wrap(new TextBlock { Text = "Код семьи — нажмите, чтобы скопировать" }, 12, Muted), FamilyCodeTextBlock);
-        Card(FamilyCodeCard).Click += FamilyCodeCard_Click;
+        StyleAsCard(FamilyCodeCard).Click += FamilyCodeCard_Click;
         FamilyCodeCard.Loaded += FamilyCodeCard_Loaded;
         FamilyDevicesNumberTextBlock.FontWeight = FontWeights.Bold;
         FamilyDevicesCard.Children.Add(new TextBlock { Text = "Устройств в семье:", Foreground = Brush(Muted) });
@@ -416,7 +416,7 @@ public sealed partial class MainWindow
         ReconnectVpnToggle.Header = "Переподключать ВПН при обрыве";
         ReconnectVpnToggle.IsOn = _vpnRecoverySettings.ReconnectVpn;
         ReconnectVpnToggle.Toggled += ReconnectVpnToggle_Toggled;
-        return Stack(8, Heading("Режим работы", 18), Card(new Border { Child = modes }), Wrap(RoutingModeDescriptionTextBlock, 13, Muted),
+        return Stack(8, Heading("Режим работы", 18), StyleAsCard(new Border { Child = modes }), Wrap(RoutingModeDescriptionTextBlock, 13, Muted),
             AutoSwitchRegionToggle, ReconnectVpnToggle);
     }
 
@@ -471,7 +471,7 @@ public sealed partial class MainWindow
             action.Foreground = Brush(ColorHelper.FromArgb(0xFF, 0xC9, 0xD8, 0xFF));
             action.VerticalAlignment = VerticalAlignment.Center;
             button.Content = Columns(Stack(2, Wrap(new TextBlock { Text = label }, 12, Muted), value), new Border(), action);
-            Card(button).Click += click;
+            StyleAsCard(button).Click += click;
         }
         TechnicalEmailDivider.Background = Brush(ColorHelper.FromArgb(0x33, 0xFF, 0xFF, 0xFF));
         Wrap(TechnicalInformationFeedbackTextBlock, 13, Danger).Visibility = Visibility.Collapsed;
@@ -677,7 +677,7 @@ public sealed partial class MainWindow
         return button;
     }
 
-    private static T Card<T>(T control) where T : FrameworkElement
+    private static T StyleAsCard<T>(T control) where T : FrameworkElement
     {
         control.HorizontalAlignment = HorizontalAlignment.Stretch;
         if (control is Control card)
@@ -711,7 +711,7 @@ public sealed partial class MainWindow
         }
         button.Content = Columns(left, new Border(), prices);
         button.Visibility = Visibility.Collapsed;
-        return Card(button);
+        return StyleAsCard(button);
     }
 
     private static Border Dialog(UIElement content) => new()

@@ -33,28 +33,25 @@ internal sealed class BackendClient
     private readonly string? _deviceId;
     private readonly string _deviceType;
     private readonly WindowsAuthOperationalCache? _cache;
-    private readonly HttpClient _http;
+    private readonly HttpClient _http = new();
     private readonly Uri _primaryBase;
     private readonly Uri _fallbackBase;
 
     /// <summary>
-    /// The bases default to the build configuration's; the device descriptor defaults to what
+    /// The bases default to the build configuration's; the device descriptor is what
     /// WindowsDeviceMetadataProvider reads. Without a cache nothing is stored for an offline start.
     /// </summary>
     internal BackendClient(
         DeviceIdentityProvider.Result identity,
         WindowsAuthOperationalCache? cache = null,
-        HttpClient? http = null,
         Uri? primaryBase = null,
-        Uri? fallbackBase = null,
-        string? deviceType = null)
+        Uri? fallbackBase = null)
     {
         _deviceId = (identity as DeviceIdentityProvider.Result.Available)?.DeviceId;
         _cache = cache;
-        _http = http ?? new HttpClient();
         _primaryBase = primaryBase ?? SyvotiaBuildConfiguration.AuthPrimaryBaseUri;
         _fallbackBase = fallbackBase ?? SyvotiaBuildConfiguration.AuthFallbackBaseUri;
-        _deviceType = deviceType ?? WindowsDeviceMetadataProvider.Create().GetDeviceType();
+        _deviceType = WindowsDeviceMetadataProvider.Create().GetDeviceType();
     }
 
     /// <summary>
