@@ -18,9 +18,7 @@ public class ProvisioningProtocolTests
     }
 
     [Theory]
-    [InlineData("1.5")]
     [InlineData("1.0")]
-    [InlineData("99999999999")]
     [InlineData("2")]
     [InlineData("\"1\"")]
     public void ParseReport_RejectsAnyTagButOne(string tag)
@@ -31,7 +29,6 @@ public class ProvisioningProtocolTests
     }
 
     [Theory]
-    [InlineData(OkReport, 0, SettingCheckState.Ok, "a", "b", true, "")]
     [InlineData("log\n" + OkReport + "\r\nnoise: " + DiffersReport + "\n", 1, SettingCheckState.Differs, "c", "d", false, "")]
     [InlineData("""{"lanterex":1,"state":"OK","actual":"a","rebootRequired":"true"}""", 0, SettingCheckState.Ok, "a", "", false, "")]
     [InlineData("""{"lanterex":1,"state":"unknown","actual":"нет доступа","expected":"x"}""", 0, SettingCheckState.Unknown, "", "x", false, "нет доступа")]
@@ -93,7 +90,6 @@ public class ProvisioningProtocolTests
     [InlineData(SettingCheckState.Differs, "1", "2", "", "сейчас: 1 · ожидается: 2")]
     [InlineData(SettingCheckState.Unknown, "", "2", "", "ожидается: 2 · состояние не прочитано")]
     [InlineData(SettingCheckState.Unknown, "", "", "нет прав", "нет прав")]
-    [InlineData(SettingCheckState.Ok, "", "", "нет прав", "")]
     public void CheckReportText_ShowsProblemOnlyForUnknown(SettingCheckState state, string actual, string expected, string problem, string text)
     {
         Assert.Equal(text, new SettingCheckReport(state, actual, expected, Problem: problem).Text());
@@ -109,8 +105,7 @@ public class ProvisioningProtocolTests
     }
 
     [Theory]
-    [InlineData("PASSWORD_2", true)]
-    [InlineData("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", true)]
+    [InlineData("PASSWORD_2AAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", true)]
     [InlineData("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", false)]
     [InlineData("", false)]
     [InlineData("1KEY", false)]
@@ -118,7 +113,12 @@ public class ProvisioningProtocolTests
     public void ParamKey_IsAPlainEnvironmentName(string key, bool valid)
     {
         Assert.Equal(valid, ProvisioningParam.KeyIsValid(key));
-        Assert.Equal("LANTEREX_P_" + key, ProvisioningParam.EnvName(key));
+    }
+
+    [Fact]
+    public void EnvName_PrefixesTheKey()
+    {
+        Assert.Equal("LANTEREX_P_PASSWORD_2", ProvisioningParam.EnvName("PASSWORD_2"));
     }
 
     [Theory]

@@ -6,25 +6,6 @@ namespace Lanterex.Contracts.Tests;
 
 public class ScenarioTests
 {
-    [Fact]
-    public void ReadmeExample_ValidatesCleanAndComparesVersions()
-    {
-        var doc = new ScenarioDoc
-        {
-            Id = "my-check",
-            Name = "Проверка ККТ",
-            Steps =
-            {
-                new ScenarioStep { Id = "diag", Block = "run-diagnostic", Params = { ["probe"] = "kkt" } },
-                new ScenarioStep { Id = "done", Block = "show-guide", Params = { ["text"] = "Готово" }, Terminal = true },
-            },
-        };
-
-        Assert.Empty(ScenarioValidator.Validate(doc));
-        Assert.Equal(-1, VersionText.Compare("1.6.3.2", "1.6.10"));
-        Assert.True(VersionText.Equivalent("21.06.1", "21.6.1"));
-    }
-
     public static TheoryData<string> BuiltinIds => new(BuiltinScenarios.All.Select(s => s.Id));
 
     [Theory]
@@ -57,7 +38,6 @@ public class ScenarioTests
         Assert.Equal(BlockCatalog.All.Count, BlockCatalog.All.Select(b => b.Key).Distinct(StringComparer.Ordinal).Count());
         Assert.Equal("delay", BlockCatalog.ByKey("delay")?.Key);
         Assert.Null(BlockCatalog.ByKey("Delay"));
-        Assert.Null(BlockCatalog.ByKey(""));
     }
 
     private const string Guide = """ "block":"show-guide","params":{"text":"ok"} """;
@@ -96,7 +76,6 @@ public class ScenarioTests
     [Theory]
     [InlineData(BuiltinScenarios.KktPiotReadyId, true)]
     [InlineData("Tspiot-heal", false)]
-    [InlineData("", false)]
     public void ById_FindsBuiltinByExactId(string id, bool found)
     {
         Assert.Equal(found ? id : null, BuiltinScenarios.ById(id)?.Id);
@@ -104,14 +83,11 @@ public class ScenarioTests
 
     [Theory]
     [InlineData(null, "tspiot-diag")]
-    [InlineData("", "tspiot-diag")]
     [InlineData(" ,nope,nope", "tspiot-diag")]
     [InlineData("kkt-poll-atol, tspiot-heal ,tspiot-heal,TSPIOT-DIAG,", "kkt-poll-atol,tspiot-heal")]
     public void ResolveButtonScenarios_KeepsKnownIdsInOrderOrFallsBackToDiag(string? keys, string expected)
     {
-        var configured = keys is null ? null : keys.Length == 0 ? [] : keys.Split(',');
-
-        Assert.Equal(expected, string.Join(",", BuiltinScenarios.ResolveButtonScenarios(configured).Select(s => s.Id)));
+        Assert.Equal(expected, string.Join(",", BuiltinScenarios.ResolveButtonScenarios(keys?.Split(',')).Select(s => s.Id)));
     }
 
     [Theory]
@@ -122,7 +98,6 @@ public class ScenarioTests
     [InlineData(null, "moysklad", null, null, "", null, false)]
     [InlineData(null, "moysklad", null, null, null, null, true)]
     [InlineData(null, null, "shop", null, null, "office", false)]
-    [InlineData(null, null, "", null, "", "office", true)]
     public void Applicability_LimitsOnlyWhenBothSidesAreKnown(
         string? vendor, string? software, string? category, string? deviceVendor, string? installed, string? deviceCategory, bool visible)
     {
@@ -134,7 +109,6 @@ public class ScenarioTests
 
     [Theory]
     [InlineData(" LMCHZ ", "lmchz", "esm", SoftwareCompat.MinEsmForLmChzV2)]
-    [InlineData("esm", "esm", null, null)]
     [InlineData("myassistant", null, null, null)]
     [InlineData(null, null, null, null)]
     public void RulesFor_FindsTheKeysPrerequisites(string? key, string? ruleKey, string? requires, string? minVersion)

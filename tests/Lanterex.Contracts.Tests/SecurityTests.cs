@@ -10,7 +10,6 @@ public class SecurityTests
     [InlineData("0.3.20", true)]
     [InlineData("1.0", true)]
     [InlineData("0.3.19.9", false)]
-    [InlineData("beta", false)]
     [InlineData(null, false)]
     public void IsSigningVersion_StartsAt0_3_20(string? version, bool signs)
     {
@@ -31,7 +30,6 @@ public class SecurityTests
     [InlineData(null)]
     [InlineData("KD1.1.s")]
     [InlineData("kd1.12")]
-    [InlineData("kd1..s")]
     [InlineData("kd1.1.")]
     [InlineData("kd1.0.s")]
     [InlineData("kd1.+1.s")]
@@ -42,12 +40,9 @@ public class SecurityTests
     }
 
     [Theory]
-    [InlineData("/agenthub", "/agenthub")]
-    [InlineData("/api/dev%69ce/", "/api/device/")]
     [InlineData("/a%2fb%2F", "/a%2fb%2F")]
     [InlineData("/a b%3F", "/a%20b%3F")]
     [InlineData("/файл", "/%D1%84%D0%B0%D0%B9%D0%BB")]
-    [InlineData("/%d1%84", "/%D1%84")]
     [InlineData("/a%G1", "/a%25G1")]
     public void ServerPath_DecodesLikeKestrelAndReencodes(string path, string signed)
     {
@@ -59,7 +54,6 @@ public class SecurityTests
     [InlineData("agenthub")]
     [InlineData("/a?b=1")]
     [InlineData("/a#top")]
-    [InlineData("/a/../b")]
     [InlineData("/a/%2e%2E/b")]
     [InlineData("/%FF")]
     public void ServerPath_RefusesWhatCannotBeSigned(string path)

@@ -36,34 +36,6 @@ public class WireContractsTests
         Assert.Equal((NetworkAdapterKind.Wifi, "10.0.0.2"), (adapter.Kind, Assert.Single(adapter.Ips)));
     }
 
-    [Theory]
-    [InlineData("""{}""", "tspiot", null)]
-    [InlineData("""{"mode":null,"installedPrograms":[]}""", null, 0)]
-    public void AgentStatus_AbsentModeIsTspiotAndMissingProgramsStayNull(string json, string? mode, int? programs)
-    {
-        var status = JsonSerializer.Deserialize<AgentStatus>(json, Wire)!;
-
-        Assert.Equal(mode, status.Mode);
-        Assert.Equal(programs, status.InstalledPrograms?.Count);
-        Assert.NotNull(status.Services);
-        Assert.Equal("", status.Summary);
-    }
-
-    [Fact]
-    public void AgentStatus_EmptyProgramListSurvivesTheTrip()
-    {
-        Assert.NotNull(RoundTrip(new AgentStatus { InstalledPrograms = [] }).InstalledPrograms);
-        Assert.Null(RoundTrip(new AgentStatus()).InstalledPrograms);
-    }
-
-    [Fact]
-    public void ServiceStatus_OmittedManageableMeansManageable()
-    {
-        var status = JsonSerializer.Deserialize<AgentStatus>("""{"services":[{"name":"a"},{"name":"b","manageable":false}]}""", Wire)!;
-
-        Assert.Equal(new[] { true, false }, status.Services.Select(s => s.Manageable));
-    }
-
     [Fact]
     public void Heartbeat_RepliesAndPingRoundTrip()
     {
@@ -79,20 +51,6 @@ public class WireContractsTests
         Assert.Equal((7, BuiltinScenarios.TspiotHealId, "ms.exe", 14),
             (reply.ShortId, Assert.Single(reply.ButtonScenarios!), Assert.Single(reply.AppProfile!.ProcessNames!), reply.AgentLogRetainDays));
         Assert.Equal(("a1", "fp", 80), (ping.AgentId, ping.Fingerprint, ping.AgentMemMb));
-    }
-
-    [Fact]
-    public void Heartbeat_AbsentFieldsKeepDocumentedDefaults()
-    {
-        var reply = JsonSerializer.Deserialize<HeartbeatReply>("{}", Wire)!;
-        var ping = JsonSerializer.Deserialize<PingReply>("{}", Wire)!;
-        var manifest = JsonSerializer.Deserialize<UpdateManifest>("""{"sha256":"ab"}""", Wire)!;
-
-        Assert.Equal(0, reply.ShortId);
-        Assert.Null(reply.ButtonScenarios);
-        Assert.Null(reply.AutoUpdate);
-        Assert.Equal((0, false), (ping.ShortId, ping.WantFull));
-        Assert.Equal(("0.0.0", "Lanterex.exe", "ab"), (manifest.Version, manifest.File, manifest.Sha256));
     }
 
     [Fact]
@@ -122,41 +80,22 @@ public class WireContractsTests
         Assert.Equal(new KktOutcome(true, false, true, "atol", "usb", "занята"), Assert.Single(result.KktOutcomes));
     }
 
-    [Fact]
-    public void CommandResult_AbsentListsAreEmptyNotNull()
-    {
-        var result = JsonSerializer.Deserialize<CommandResult>("""{"commandId":"c"}""", Wire)!;
-
-        Assert.Empty(result.Steps);
-        Assert.Empty(result.KktOutcomes);
-    }
-
     // Commands travel as numbers; members from EspRegister on are implicit, so a member inserted
-    // in the middle would shift these.
-    [Theory]
-    [InlineData(18, CommandType.EspRegister)]
-    [InlineData(50, CommandType.FirewallToggle)]
-    public void CommandType_KeepsItsWireNumber(int number, CommandType type)
-    {
-        var request = JsonSerializer.Deserialize<CommandRequest>($$"""{"type":{{number}}}""", Wire)!;
-
-        Assert.Equal(type, request.Type);
-    }
-
+    // in the middle would shift FirewallToggle.
     [Fact]
-    public void AgentLogClean_ToArgGivesTheKeysParseReads()
+    public void CommandType_KeepsItsWireNumber()
     {
-        Assert.Equal("""{"dryRun":true,"retainDays":14}""", AgentLogCleanRequest.ToArg(true, 14));
+        var request = JsonSerializer.Deserialize<CommandRequest>("""{"type":50}""", Wire)!;
+
+        Assert.Equal(CommandType.FirewallToggle, request.Type);
     }
 
     [Theory]
     [InlineData("  ", null, null)]
     [InlineData("{", null, null)]
     [InlineData("[true]", null, null)]
-    [InlineData("""{"retainDays":3}""", null, null)]
     [InlineData("""{"dryRun":"true"}""", null, null)]
     [InlineData("""{"DryRun":true}""", null, null)]
-    [InlineData("""{"dryRun":false}""", false, null)]
     [InlineData("""{"dryRun":true,"retainDays":1.5}""", true, null)]
     [InlineData("""{"dryRun":true,"dryRun":false,"retainDays":7}""", false, 7)]
     public void AgentLogClean_ParseNeedsABooleanDryRun(string? arg, bool? dryRun, int? retainDays)

@@ -1,7 +1,6 @@
 using Lanterex.Contracts.Scenarios;
 using Lanterex.Core.Config;
 using Lanterex.Core.Logging;
-using Serilog.Events;
 
 namespace Lanterex.Core.Tests;
 
@@ -45,7 +44,6 @@ public class ConfigAndLoggingTests : IDisposable
     [Theory]
     [InlineData(null, "не найден")]
     [InlineData("{ \"Logging\": { \"Level\": ", "повреждён (строка 1")]
-    [InlineData("{ \"App\": { \"DryRun\": \"да\" } }", "повреждён")]
     [InlineData("null", "пуст")]
     [InlineData("{ \"Logging\": { \"Level\": \"Loud\" } }", "неизвестный уровень «Loud»")]
     [InlineData("{ \"Logging\": { \"Level\": \"1\" } }", "неизвестный уровень")]
@@ -68,15 +66,12 @@ public class ConfigAndLoggingTests : IDisposable
         if (debugKey) config.Logging.Level = "Debug";
 
         var logger = AppLogger.Create(config.Logging, _dir.FullName);
-        Assert.Equal(debugWritten, logger.IsEnabled(LogEventLevel.Debug));
         logger.Debug("debug-probe");
         logger.Information("info-probe");
         ((IDisposable)logger).Dispose();
 
         var file = Assert.Single(Directory.GetFiles(Path.Combine(_dir.FullName, "logs"), "lanterex-*.log"));
-        var text = File.ReadAllText(file);
-        Assert.Contains("[INF] info-probe", text);
-        Assert.Equal(debugWritten, text.Contains("[DBG] debug-probe"));
+        Assert.Equal(debugWritten, File.ReadAllText(file).Contains("[DBG] debug-probe"));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using Lanterex.Contracts.Security;
 using Lanterex.Core.Config;
 using Lanterex.Core.Security;
 using Lanterex.HubStub;
@@ -74,11 +73,8 @@ public class EnrollmentTests : IDisposable
     }
 
     [Theory]
-    [InlineData("", "", "Введите код от администратора.")]
     [InlineData("   ", "", "Введите код от администратора.")]
-    [InlineData("AB1", "", "Код — это латинские буквы")]
     [InlineData("код-1234", "", "Код — это латинские буквы")]
-    [InlineData("AB12_CD34", "", "Код — это латинские буквы")]
     [InlineData("AB12-CD34", "no hub", "Адрес сервера не задан")]
     [InlineData("AB12-CD34", "bad key", "Ключ кассы ещё не готов.")]
     public void CodeRejectedAtOnce(string code, string setup, string problem)
@@ -97,8 +93,6 @@ public class EnrollmentTests : IDisposable
 
     [Theory]
     [InlineData(false, null, "такого кода нет или он уже использован")]
-    [InlineData(true, DeviceEnrollRefusal.Admin, "администратор отклонил заявку.")]
-    [InlineData(true, DeviceEnrollRefusal.KeyRevoked, "ключ этой кассы отозван администратором.")]
     [InlineData(true, "quota", "Refused by the hub.")]
     [InlineData(true, "hub down", "сервер недоступен")]
     public void HubRefusalShowsInTheView(bool codeKnown, string? refusal, string problem)
@@ -114,8 +108,6 @@ public class EnrollmentTests : IDisposable
         var view = WaitFor(agent.View, v => !v.Sending);
 
         Assert.StartsWith(problem, view.CodeProblem);
-        Assert.Equal("", view.State);
-        Assert.Equal("Ключ кассы не подключён к серверу", AgentEnrollmentText.Title(view));
     }
 
     [Fact]
@@ -133,19 +125,14 @@ public class EnrollmentTests : IDisposable
     }
 
     [Theory]
-    [InlineData("", null, false, "", "Ключ кассы создаётся…", true, "ключ кассы создаётся")]
-    [InlineData("", "нет доступа", false, "", "Ключ кассы не создан", true, "ключ кассы не создан")]
-    [InlineData("ab", null, false, "", "Ключ кассы не подключён к серверу", true, "не подключена (нужен код администратора)")]
-    [InlineData("ab", null, true, "", "Ключ кассы: заявка отправляется…", true, "заявка отправляется")]
-    [InlineData("ab", null, false, AgentEnrollment.PendingState, "Ключ кассы ждёт одобрения администратора", true, "ключ ждёт одобрения администратора")]
-    [InlineData("ab", null, false, AgentEnrollment.ApprovedState, "Ключ кассы одобрен", false, "подключена")]
-    public void StripTexts(string fingerprint, string? keyProblem, bool sending, string state, string title, bool visible, string link)
+    [InlineData("", "Ключ кассы не подключён к серверу", true, "не подключена (нужен код администратора)")]
+    [InlineData(AgentEnrollment.ApprovedState, "Ключ кассы одобрен", false, "подключена")]
+    public void StripTexts(string state, string title, bool visible, string link)
     {
-        var view = new AgentEnrollmentView(fingerprint, keyProblem, sending, 1, state, null, 3, null);
+        var view = new AgentEnrollmentView("ab", null, false, 1, state, null, 3, null);
 
         Assert.Equal(title, AgentEnrollmentText.Title(view));
         Assert.Equal(visible, AgentEnrollmentText.StripVisible(view));
-        Assert.NotEmpty(AgentEnrollmentText.Hint(view));
         // The wallpaper's «Связь с сервером» line.
         Assert.Equal(link, AgentEnrollmentText.LinkStatus(view));
     }

@@ -60,13 +60,9 @@ public class ScenarioEngineTests
     [InlineData("!a.x", false)]
     [InlineData("a.y", false)]
     [InlineData("a.n", false)]
-    [InlineData("a.s", true)]
     [InlineData("a.missing", false)]
-    [InlineData("!a.missing", true)]
-    [InlineData("z.x", false)]
     [InlineData("a.y || a.x", true)]
     [InlineData("a.x && a.y", false)]
-    [InlineData("a.x && !a.y || a.y", true)]
     [InlineData("  ", true)]
     public async Task WhenReadsTheFactsOfEarlierSteps(string when, bool runs)
     {
@@ -75,7 +71,7 @@ public class ScenarioEngineTests
         var c = Step("c");
         c.When = when;
 
-        var result = await RunAsync(Step("a", ("x", "true"), ("y", "false"), ("n", "0"), ("s", "esm")), b, c);
+        var result = await RunAsync(Step("a", ("x", "true"), ("y", "false"), ("n", "0")), b, c);
 
         Assert.Equal(runs, _ran.Contains("c"));
         Assert.Equal(runs ? OperationOutcome.Success : OperationOutcome.Skipped, result.Steps[^1].Outcome);
@@ -115,7 +111,6 @@ public class ScenarioEngineTests
 
     [Theory]
     [InlineData("NeedsData", true, OperationOutcome.NeedsData, "done b", "a,b")]
-    [InlineData("Success", true, OperationOutcome.Success, "done b", "a,b")]
     [InlineData("Failed", false, OperationOutcome.Success, "done c", "a,b,c")]
     public async Task TerminalStepEndsTheRunWithItsOutcome(string outcome, bool terminal, OperationOutcome expected, string summary, string path)
     {

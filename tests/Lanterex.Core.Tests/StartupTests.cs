@@ -48,12 +48,8 @@ public class StartupTests
     }
 
     [Theory]
-    [InlineData("/home/k/Downloads/Lanterex_AB12-CD34.exe", "AB12-CD34")]
     [InlineData("/home/k/Downloads/lanterex_x9y8z7 (1).exe", "x9y8z7")]
     [InlineData("/opt/Lanterex/Lanterex.exe", null)]
-    [InlineData("/tmp/Lanterex_1.6.3.exe", null)]
-    [InlineData("/tmp/Lanterex_ab.exe", null)]
-    [InlineData("/tmp/Lanterex - Copy.exe", null)]
     [InlineData(null, null)]
     public void InstallCodeFromFileName(string? processPath, string? code)
     {

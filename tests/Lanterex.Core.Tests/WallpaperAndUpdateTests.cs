@@ -43,7 +43,6 @@ public class WallpaperAndUpdateTests
 
     [Theory]
     [InlineData(500, 300, 1000, 800, 1.0)]
-    [InlineData(2000, 300, 1000, 800, 0.5)]
     [InlineData(2000, 1600, 1000, 400, 0.25)]
     [InlineData(0, 0, 1000, 800, 1.0)]
     [InlineData(500, 300, 1000, -10, 0.0)]

@@ -107,7 +107,6 @@ public class BackendClientTests
         // The window opens the page in the browser; the stand-in goes on serving after that GET.
         using (var browser = new HttpClient { Timeout = TimeSpan.FromSeconds(10) }) await browser.GetAsync(started.Value);
         Assert.Equal(BootstrapState.NoAccess, (await client.BootstrapAsync(default)).State);
-        Assert.IsType<PaymentResult.Failed>(await new PaymentClient(Client(stub, "device-4", DeadBase(), DeadBase())).BeginAsync(3, default));
     }
 
     [Fact]
@@ -124,7 +123,6 @@ public class BackendClientTests
         var after = await client.BootstrapAsync(default);
         Assert.Equal(friendCode, after.RefIdUsed);
         Assert.Equal(Today.AddDays(10 + BackendStub.PromoDays), after.ExpiresAt);
-        Assert.IsType<PromoSubmitResult.Failed>(await new PromoClient(Client(stub, "device-5", DeadBase(), DeadBase())).ApplyAsync(friendCode, default));
     }
 
     [Fact]

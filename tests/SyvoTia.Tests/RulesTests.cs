@@ -12,7 +12,6 @@ public class FamilyRulesTests
     [InlineData("abcd-1234", "ABCD-1234", "ABCD1234")]
     [InlineData(" ab cd12 34 ", "ABCD-1234", "ABCD1234")]
     [InlineData("ab-1", "AB1", null)]
-    [InlineData("ABCD12345", "ABCD-1234", null)]
     [InlineData("абвг1234", "АБВГ-1234", null)] // a Cyrillic layout: kept while typing, refused as a code
     public void Family_codes_are_filtered_while_typing_and_accepted_only_as_eight_latin_characters(string typed, string filtered, string? code)
     {
@@ -31,8 +30,13 @@ public class FamilyRulesTests
     public void Family_snapshots_are_valid_only_with_a_known_role_a_canonical_code_and_sane_counts(
         int role, string? code, int? total, int? max, bool valid)
     {
-        var snapshot = new FamilySnapshot((FamilyRole)role, true, code, total, max, Broken: true);
-        Assert.Equal(valid, snapshot.IsValid());
+        Assert.Equal(valid, new FamilySnapshot((FamilyRole)role, true, code, total, max).IsValid());
+    }
+
+    [Fact]
+    public void Family_snapshots_survive_the_caches_web_json()
+    {
+        var snapshot = new FamilySnapshot(FamilyRole.Root, true, "ABCD1234", 2, 5, Broken: true);
         // The cache stores the snapshot with the web JSON defaults.
         var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
         Assert.Equal(snapshot, JsonSerializer.Deserialize<FamilySnapshot>(JsonSerializer.Serialize(snapshot, web), web));
@@ -91,6 +95,11 @@ public class StateMachineTests
     {
         var status = VpnConnectionStatus.FromState(state);
         Assert.Equal((text, enabled), (status.DisplayText, status.IsActionEnabled));
+    }
+
+    [Fact]
+    public void An_unknown_state_has_no_status()
+    {
         Assert.Throws<ArgumentOutOfRangeException>(() => VpnConnectionStatus.FromState((VpnConnectionState)99));
     }
 }

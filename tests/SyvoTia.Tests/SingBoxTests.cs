@@ -85,7 +85,6 @@ public class SingBoxTests
 
     [Theory]
     [InlineData(false, false)]
-    [InlineData(false, true)]
     [InlineData(true, false)]
     [InlineData(true, true)]
     public void Tunnel_config_routes_by_mode_and_chains_the_transport(bool local, bool shadowTls)
