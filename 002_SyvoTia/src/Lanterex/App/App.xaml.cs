@@ -163,6 +163,13 @@ public partial class App : System.Windows.Application
                     return;
                 }
                 logger.Warning("Старт без прав: задача есть, но /Run не удался — работаю в ограниченном режиме.");
+                // The relaunch did not happen, so this copy takes the single-instance mutex back.
+                _singleInstance = new System.Threading.Mutex(true, "Lanterex.Agent.SingleInstance", out createdNew);
+                if (!createdNew)
+                {
+                    Shutdown();
+                    return;
+                }
             }
             else
             {

@@ -96,8 +96,9 @@ public partial class RecoveryDialog : Window
         AttemptText.Text = $"Попытка {attempt} из {max}";
         AttemptBadge.Visibility = Visibility.Visible;
         HeaderText.Text = attempt == 1 ? "Починка кассы…" : "Повторная попытка…";
-        // ShowResult stops the bar, so a new attempt has to start it again.
+        // ShowResult stops and hides the bar, so a new attempt has to show and start it again.
         Heartbeat.IsIndeterminate = true; // снова крутимся
+        Heartbeat.Visibility = Visibility.Visible;
     }
 
     private StepRow GetOrCreateRow(string title)

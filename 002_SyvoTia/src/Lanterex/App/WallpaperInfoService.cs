@@ -28,8 +28,8 @@ public sealed class WallpaperInfoService : IDisposable
     private static readonly TimeSpan Period = TimeSpan.FromDays(30);
 
     /// <summary>
-    /// A folder shared by all user accounts; Refresh checks ownership of each file in it before
-    /// use.
+    /// A folder shared by all user accounts; Refresh and DisableAsync check ownership of each file
+    /// in it before use.
     /// </summary>
     private static string Dir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lanterex");
@@ -133,6 +133,7 @@ public sealed class WallpaperInfoService : IDisposable
     public void Stop()
     {
         _loop?.Cancel();
+        _loop?.Dispose();
         _loop = null;
     }
 
@@ -164,14 +165,15 @@ public sealed class WallpaperInfoService : IDisposable
         await _gate.WaitAsync().ConfigureAwait(false);  // не затираем обои, пока идёт Refresh
         try
         {
-            var st = LoadState();
+            // A state file or base written by another account is deleted, as in Refresh, and not used.
+            var st = EnsureTrustedOrAbsent(StateFile) ? LoadState() : new State();
             // Возвращаем исходные обои, только если сейчас стоит наша картинка (не трогаем чужую замену).
             if (PathsEqual(CurrentWallpaperPath(), OutBmp))
             {
                 // Restore order: the original wallpaper, then the saved base copy, then an empty
                 // path, which the log reports as a solid colour.
                 var restore = File.Exists(st.OriginalWallpaperPath) ? st.OriginalWallpaperPath
-                    : File.Exists(BaseImg) ? BaseImg : "";
+                    : EnsureTrustedOrAbsent(BaseImg) && File.Exists(BaseImg) ? BaseImg : "";
                 SetWallpaper(restore);
                 _log.Information("Обои-инфо: выключено, обои восстановлены ({Path})",
                     string.IsNullOrEmpty(restore) ? "сплошной цвет" : restore);

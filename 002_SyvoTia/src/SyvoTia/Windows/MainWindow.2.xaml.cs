@@ -369,6 +369,7 @@ public sealed partial class MainWindow : Window
         RegistrationTrialTextBlock.Visibility = Visibility.Collapsed;
         RegistrationSuccessTextBlock.Visibility = Visibility.Collapsed;
         RegistrationDoneButton.Visibility = Visibility.Collapsed;
+        RegistrationRefreshButton.Visibility = Visibility.Collapsed;
         RegistrationEmailTextBox.Visibility = Visibility.Visible;
         RegistrationPromoLabel.Visibility = Visibility.Visible;
         RegistrationPromoTextBox.Visibility = Visibility.Visible;

@@ -97,7 +97,7 @@ namespace SyvoTia.Windows
             // downloading again.
             if (_availableUpdate == null)
             {
-                _availableUpdate = new InstallerDownloader().Download(update, _bootstrap.ReadyConfiguration?.Updates, null);
+                _availableUpdate = await Task.Run(() => new InstallerDownloader().Download(update, _bootstrap.ReadyConfiguration?.Updates, null));
             }
             if (_availableUpdate == null)
             {

@@ -304,6 +304,8 @@ public sealed partial class MainWindow
                 _activeHealthRecovering = false;
                 _recoveryWithoutTunnel = false;
                 _recoveryAttemptPending = false;
+                _recoveryDecisionPending = false;
+                _activeHealthFailureCount = 0;
             }
             recovery.Dispose();
         }
