@@ -33,13 +33,13 @@ public static class KktClockDrift
         // Date and time are combined and read as the PC's local time, so the result is only right
         // when the register shows the same time zone as the PC.
         DateTimeOffset kkt = new(DateTime.SpecifyKind(date.Date + time.TimeOfDay, DateTimeKind.Local));
-        int? outv = FromReadings(kkt, pcNow);
-        if (outv == null)
+        int? drift = FromReadings(kkt, pcNow);
+        if (drift == null)
         {
             return (null, ClockRead.OutOfRange);
         }
 
-        return (outv, ClockRead.Measured);
+        return (drift, ClockRead.Measured);
     }
 
     /// <summary>Одна точка часов ККТ (дата и время вместе) — тот же расчёт, что и с раздельными полями.</summary>
@@ -52,13 +52,13 @@ public static class KktClockDrift
 
         // Kind is forced to Local, so the offset comes from the PC's time zone whatever kind the
         // driver set.
-        int? d = FromReadings(new DateTimeOffset(DateTime.SpecifyKind(kktNow, DateTimeKind.Local)), pcNow);
-        if (d == null)
+        int? drift = FromReadings(new DateTimeOffset(DateTime.SpecifyKind(kktNow, DateTimeKind.Local)), pcNow);
+        if (drift == null)
         {
             return (null, ClockRead.OutOfRange);
         }
 
-        return (d, ClockRead.Measured);
+        return (drift, ClockRead.Measured);
     }
 
     /// <summary>ККТ − ПК в секундах (плюс — часы ККТ спешат). null — год ККТ раньше 2000

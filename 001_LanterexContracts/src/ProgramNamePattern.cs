@@ -4,7 +4,7 @@ namespace Lanterex.Contracts;
 /// регистр не учитывается, пустые варианты пропускаются.</summary>
 public static class ProgramNamePattern
 {
-    private const StringComparison IC = StringComparison.OrdinalIgnoreCase;
+    private const StringComparison IgnoreCase = StringComparison.OrdinalIgnoreCase;
 
     public static bool Matches(string display, string pattern)
     {
@@ -26,12 +26,12 @@ public static class ProgramNamePattern
             {
                 // A bare "^" matches nothing rather than every name.
                 hit = part.Length > 1 &&
-                      display.StartsWith(part[1..], IC);
+                      display.StartsWith(part[1..], IgnoreCase);
             }
             else
             {
                 // Without "^" a substring anywhere counts, so "Kassa" matches "MyKassa Pro".
-                hit = display.Contains(part, IC);
+                hit = display.Contains(part, IgnoreCase);
             }
 
             if (hit)

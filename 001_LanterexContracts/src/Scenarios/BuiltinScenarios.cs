@@ -32,7 +32,7 @@ public static class BuiltinScenarios
     }
 
     /// <summary>
-    /// Конфиг Windows-кнопки (§9): если список сценариев пуст/отсутствует — TSPIOT_Diag.
+    /// Конфиг Windows-кнопки (§9): если список сценариев пуст/отсутствует — <see cref="DefaultButtonScenarioId"/>.
     /// Иначе — перечисленные id по порядку; неизвестные id пропускаются. Дубликаты убираются.
     /// </summary>
     public static List<ScenarioDoc> ResolveButtonScenarios(IEnumerable<string>? keys)
