@@ -1,7 +1,7 @@
 using Lanterex.Core.Elevation;
 using Lanterex.Core.Orchestration;
 using Lanterex.Core.Security;
-using Lanterex.Core.SystemIntegrationNs;
+using Lanterex.Core.SystemIntegration;
 
 namespace Lanterex.Core.Tests;
 

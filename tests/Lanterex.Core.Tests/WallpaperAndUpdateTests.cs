@@ -1,5 +1,5 @@
 using Lanterex.Contracts;
-using Lanterex.Core.SystemIntegrationNs;
+using Lanterex.Core.SystemIntegration;
 using Lanterex.Core.Update;
 
 namespace Lanterex.Core.Tests;

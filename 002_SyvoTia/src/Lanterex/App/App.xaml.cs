@@ -69,8 +69,8 @@ public partial class App : System.Windows.Application
         // Терминальный сервер с несколькими сессиями: агент без прав
         // администратора не запускается. На однопользовательской Windows
         // правило не применяется.
-        if (!Lanterex.Core.SystemIntegrationNs.TerminalServerAgentPolicy.AgentMayRun(
-                Lanterex.Core.SystemIntegrationNs.UserSessionInventory.IsMultiUserTerminalServer,
+        if (!Lanterex.Core.SystemIntegration.TerminalServerAgentPolicy.AgentMayRun(
+                Lanterex.Core.SystemIntegration.UserSessionInventory.IsMultiUserTerminalServer,
                 Lanterex.Core.Elevation.AdminRightsManager.IsElevated()))
         {
             StartupCrashLog.Mark("App.OnStartup: терминальный сервер, агент без прав администратора — не запускаюсь");
@@ -132,7 +132,7 @@ public partial class App : System.Windows.Application
             // создана для этой версии.
             var taskMatchesThisVersion = false;
             // On failure the flag stays false, so Decide is told no task exists for this version.
-            try { taskMatchesThisVersion = Lanterex.Core.SystemIntegrationNs.ElevatedAutostart
+            try { taskMatchesThisVersion = Lanterex.Core.SystemIntegration.ElevatedAutostart
                 .IsInstalledForConsoleUser(SelfInstaller.InstalledExe); }
             catch { /* COM-сбой проверки → веди себя как раньше */ }
 
@@ -156,7 +156,7 @@ public partial class App : System.Windows.Application
                     _singleInstance = null;
                 }
                 catch { /* машина едет вниз */ }
-                if (Lanterex.Core.SystemIntegrationNs.ElevatedAutostart.RunNow())
+                if (Lanterex.Core.SystemIntegration.ElevatedAutostart.RunNow())
                 {
                     logger.Information("Старт без прав, но есть задача Планировщика — перезапуск через неё (elevated, без UAC).");
                     Shutdown();

@@ -120,7 +120,7 @@ public sealed class AppHost : IDisposable
         dialog.SetScenarioMode(doc.CashierTitle ?? "");
         // The engine runs a scenario once (no automatic retries): the badge stays hidden.
         dialog.SetAttempt(request.Attempt, 1);
-        dialog.SetServices(ScenarioEngine.PlanTitles(doc));
+        dialog.SetPlan(ScenarioEngine.PlanTitles(doc));
         dialog.Show();
 
         CommandResult result;
@@ -172,7 +172,7 @@ public sealed class AppHost : IDisposable
     }
 
     /// <summary>Номер кассы, состояние агента, связь с сервером, версия — текст надписи на обоях.</summary>
-    private (int platformId, string runnerStatus, string gatewayStatus, string version) WallpaperInfo()
+    private (int deskNumber, string agentStatus, string hubLinkStatus, string version) WallpaperInfo()
     {
         var view = _enrollment.View();
         return (view.ShortId, _runStatus, AgentEnrollmentText.LinkStatus(view), StatusProvider.Version);

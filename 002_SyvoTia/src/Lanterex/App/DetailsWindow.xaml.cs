@@ -164,14 +164,14 @@ public partial class DetailsWindow : Window
             // ConfigureAwait(true) resumes on the UI thread, which the following control updates
             // need.
             var result = await _orchestrator.RunAsync(request, progress, null, CancellationToken.None).ConfigureAwait(true);
-            var detect = (await _kktDetector.DetectAsync(CancellationToken.None).ConfigureAwait(true)).Item1;
-            if (detect.Found && detect.Device is not null)
+            var detection = (await _kktDetector.DetectAsync(CancellationToken.None).ConfigureAwait(true)).Detection;
+            if (detection.Found && detection.Device is not null)
             {
-                KktInfo.Text = $"ККТ: {detect.Device.Vendor} {detect.Device.Model} — {detect.Device.ConnectionType} {detect.Device.Address} (уверенность {detect.Confidence:P0})";
+                KktInfo.Text = $"ККТ: {detection.Device.Vendor} {detection.Device.Model} — {detection.Device.ConnectionType} {detection.Device.Address} (уверенность {detection.Confidence:P0})";
             }
             else
             {
-                KktInfo.Text = "ККТ: не определена. " + string.Join(" ", detect.Errors);
+                KktInfo.Text = "ККТ: не определена. " + string.Join(" ", detection.Errors);
             }
             Append("\n" + ResultReporter.ToHumanText(result, _logPath));
             RefreshServices();

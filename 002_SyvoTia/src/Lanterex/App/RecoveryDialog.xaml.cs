@@ -13,9 +13,9 @@ using Lanterex.Contracts;
 namespace Lanterex.App;
 
 /// <summary>
-/// Общий диалог с прогрессом починки (ТЗ 03): одно окно на весь сеанс —
+/// Общий диалог с прогрессом починки: одно окно на весь сеанс —
 /// шаги с иконкой/статусом/цветом, бейдж «Попытка N из M» при авто-перезапуске,
-/// вопрос кассиру (C3), итог. После итога окно закрывается само (ошибка — дольше).
+/// вопрос кассиру, итог. После итога окно закрывается само (ошибка — дольше).
 /// Закрыть (✕) можно, когда итог уже есть или починка отменена.
 /// </summary>
 public partial class RecoveryDialog : Window
@@ -80,14 +80,14 @@ public partial class RecoveryDialog : Window
 
     /// <summary>Скелет плана по процедуре: клиент знает бизнес-включения до первого ответа Core —
     /// строки «•ожидание…» сразу, дальше их меняют события прогресса.</summary>
-    public void SetServices(IEnumerable<string> serviceTitles)
+    public void SetPlan(IEnumerable<string> stepTitles)
     {
-        if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => SetServices(serviceTitles)); return; }
-        foreach (var title in serviceTitles)
+        if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => SetPlan(stepTitles)); return; }
+        foreach (var title in stepTitles)
             GetOrCreateRow(title).Set(false, "•", "ожидание…", Brushes.Gray);
     }
 
-    /// <summary>Попытка N из М (C1): &gt;=2 — показываем бейдж; 1 из 1 — без бейджа.</summary>
+    /// <summary>Попытка N из М: &gt;=2 — показываем бейдж; 1 из 1 — без бейджа.</summary>
     public void SetAttempt(int attempt, int max)
     {
         if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => SetAttempt(attempt, max)); return; }
@@ -125,7 +125,7 @@ public partial class RecoveryDialog : Window
         StepsScroll.ScrollToEnd();
     }
 
-    /// <summary>Итог (C5): иконка+заголовок+цвет по Outcome, затем окно закрывается(пауза — чтобы успеть прочитать; ошибка — дольше).</summary>
+    /// <summary>Итог: иконка+заголовок+цвет по Outcome, затем окно закрывается(пауза — чтобы успеть прочитать; ошибка — дольше).</summary>
     public void ShowResult(OperationOutcome outcome, string text)
     {
         if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => ShowResult(outcome, text)); return; }
@@ -166,7 +166,7 @@ public partial class RecoveryDialog : Window
     /// <summary>Свернуть в плашку («чиню, но можно работать»). Сессия в Core не прерывается.</summary>
     private void OnMinimize(object sender, RoutedEventArgs e) => MinimizeToPlashka();
 
-    /// <summary>Маленькое окно-напоминание в углу; клик — вернуть диалог. Вопрос кассиру (C3) и итог возвращают диалог сами.</summary>
+    /// <summary>Маленькое окно-напоминание в углу; клик — вернуть диалог. Вопрос кассиру и итог возвращают диалог сами.</summary>
     private Window? _plashka;
     public void MinimizeToPlashka()
     {
@@ -233,7 +233,7 @@ public partial class RecoveryDialog : Window
         Activate();
     }
 
-    /// <summary>C3: вопрос кассиру — кнопки choices и счётчик (5 минут; для единственной кнопки — 60 секунд), по истечении — ответ по умолчанию (def). Можно вызывать из любого потока.</summary>
+    /// <summary>Вопрос кассиру — кнопки choices и счётчик (5 минут; для единственной кнопки — 60 секунд), по истечении — ответ по умолчанию (def). Можно вызывать из любого потока.</summary>
     public Task<string> AskCashierAsync(string question, string[] choices, string def)
     {
         // The Task created on the UI thread is handed back to the calling thread to await.
@@ -257,7 +257,6 @@ public partial class RecoveryDialog : Window
         AskButtons.Children.Clear();
         foreach (var c in list)
         {
-            var captured = c;
             var btn = new System.Windows.Controls.Button
             {
                 Content = c,
@@ -267,7 +266,7 @@ public partial class RecoveryDialog : Window
                 Margin = new Thickness(0, 6, 0, 0),
                 Cursor = System.Windows.Input.Cursors.Hand,
             };
-            btn.Click += (_, _) => CompleteAsk(captured);
+            btn.Click += (_, _) => CompleteAsk(c);
             AskButtons.Children.Add(btn);
         }
 
@@ -391,7 +390,7 @@ public partial class RecoveryDialog : Window
     };
 }
 
-/// <summary>Строка в списке шагов (одна на проблему — переходы состояний, ТЗ 03 C2).</summary>
+/// <summary>Строка в списке шагов (одна на проблему — переходы состояний).</summary>
 public sealed class StepRow : INotifyPropertyChanged
 {
     /// <summary>

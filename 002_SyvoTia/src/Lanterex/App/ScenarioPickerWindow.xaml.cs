@@ -8,7 +8,7 @@ using Lanterex.Contracts.Scenarios;
 namespace Lanterex.App;
 
 /// <summary>
-/// Выбор сценария: по плитке на сценарий, имя сценария РЯДОМ с иконкой (правило М.1). Под заголовком — «Касса № N».
+/// Выбор сценария: по плитке на сценарий, имя сценария РЯДОМ с иконкой. Под заголовком — «Касса № N».
 /// </summary>
 public partial class ScenarioPickerWindow : Window
 {

@@ -1,4 +1,4 @@
-using Lanterex.Core.SystemIntegrationNs;
+using Lanterex.Core.SystemIntegration;
 using Lanterex.Core.Update;
 using Microsoft.Win32;
 using Serilog;
@@ -80,14 +80,14 @@ public sealed class WallpaperInfoService : IDisposable
     private static string OutBmp => Path.Combine(Dir, "wallpaper-info.bmp");
     private static string StateFile => Path.Combine(Dir, "wallpaper-state.json");
 
-    private readonly Func<(int platformId, string runnerStatus, string gatewayStatus, string version)> _info;
+    private readonly Func<(int deskNumber, string agentStatus, string hubLinkStatus, string version)> _info;
     private readonly ILogger _log;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private CancellationTokenSource _loop;
     private readonly Action<string, IReadOnlyList<string>, string> _onRendered;
 
     public WallpaperInfoService(
-        Func<(int platformId, string runnerStatus, string gatewayStatus, string version)> info,
+        Func<(int deskNumber, string agentStatus, string hubLinkStatus, string version)> info,
         ILogger log,
         Action<string, IReadOnlyList<string>, string> onRendered = null)
     {
@@ -195,7 +195,7 @@ public sealed class WallpaperInfoService : IDisposable
 
         var i = _info();
         var (title, lines) = SystemInfoProbe.BuildWallpaperText(
-            i.platformId, i.runnerStatus, i.gatewayStatus, i.version,
+            i.deskNumber, i.agentStatus, i.hubLinkStatus, i.version,
             SystemInfoProbe.Collect(), SystemInfoProbe.GetLocalIps());
 
         // Сначала отдаём текст подписчику; базу передаём, только если она своя.

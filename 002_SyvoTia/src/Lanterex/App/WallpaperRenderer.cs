@@ -1,4 +1,4 @@
-using Lanterex.Core.SystemIntegrationNs;
+using Lanterex.Core.SystemIntegration;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -51,38 +51,38 @@ internal static class WallpaperRenderer
         }
 
         // Масштаб шрифта — от высоты экрана; если блок не влезает в экран, уменьшаем.
-        var font = 1f * Math.Max(1, height) / 1080f;
-        var layout = Measure(g, title, lines, font);
+        var fontScale = Math.Max(1, height) / 1080f;
+        var layout = Measure(g, title, lines, fontScale);
         // A factor below 1 shrinks the font by that factor times 0.97 for a small margin, then the
         // box is measured again, because minimum font sizes stop the text from scaling exactly.
         var fit = (float)WallpaperLayout.ShrinkFactor(layout.BoxW, layout.BoxH,
             width - 32f,
-            height - 60 * font - 16f);
+            height - 60 * fontScale - 16f);
         if (fit < 1f)
         {
-            font *= fit * 0.97f;
-            layout = Measure(g, title, lines, font);
+            fontScale *= fit * 0.97f;
+            layout = Measure(g, title, lines, fontScale);
         }
 
         // Текст в правом нижнем углу, с отступом снизу.
-        var x = Math.Max(8, width - layout.BoxW - Math.Min(40 * font, 40));
-        var y = Math.Max(8, height - layout.BoxH - 60 * font);
+        var x = Math.Max(8, width - layout.BoxW - Math.Min(40 * fontScale, 40));
+        var y = Math.Max(8, height - layout.BoxH - 60 * fontScale);
 
         using (var panel = new SolidBrush(Color.FromArgb(140, 0, 0, 0)))
-        using (var path = RoundedRect(x, y, layout.BoxW, layout.BoxH, 14 * font))
+        using (var path = RoundedRect(x, y, layout.BoxW, layout.BoxH, 14 * fontScale))
         {
             g.FillPath(panel, path);
         }
 
-        using var titleFont = TitleFont(font);
-        using var lineFont = LineFont(font);
+        using var titleFont = TitleFont(fontScale);
+        using var lineFont = LineFont(fontScale);
         using var titleBrush = new SolidBrush(Color.White);
         using var lineBrush = new SolidBrush(Color.FromArgb(230, 235, 235, 235));
 
         g.DrawString(title, titleFont, titleBrush, x + layout.Pad, y + layout.Pad);
-        // The first line starts 8*font below the title, and each line is LineH below the one
+        // The first line starts 8*fontScale below the title, and each line is LineH below the one
         // before.
-        var ly = y + layout.Pad + layout.TitleH + 8 * font;
+        var ly = y + layout.Pad + layout.TitleH + 8 * fontScale;
         foreach (var line in lines)
         {
             g.DrawString(line, lineFont, lineBrush, x + layout.Pad, ly);
@@ -114,7 +114,7 @@ internal static class WallpaperRenderer
         }
 
         var pad = 18 * k;
-        // Line height is the font height plus 4*k spacing.
+        // Line height is the fontScale height plus 4*k spacing.
         var lineH = lineFont.GetHeight(g) + 4 * k;
         var boxW = Math.Max(titleSize.Width, maxW) + pad * 2;
         var boxH = titleSize.Height + 8 * k + lines.Count * lineH + pad * 2;

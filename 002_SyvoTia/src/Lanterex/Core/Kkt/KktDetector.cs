@@ -38,7 +38,7 @@ public sealed class KktDetector
     }
 
     /// <summary>
-    /// dkktList, затем, если порт свободен, прямой опрос по найденному каналу. Item2 — попытки по
+    /// dkktList, затем, если порт свободен, прямой опрос по найденному каналу. Methods — попытки по
     /// методам (для отчёта).
     /// </summary>
     public async Task<(KktDetection Detection, List<KktMethodResult> Methods)> DetectAsync(CancellationToken ct)

@@ -1,5 +1,5 @@
 using Lanterex.Contracts;
-using Lanterex.Core.SystemIntegrationNs;
+using Lanterex.Core.SystemIntegration;
 
 namespace Lanterex.Core.Scenarios;
 

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Lanterex.Contracts;
 using Microsoft.Win32;
 
-namespace Lanterex.Core.SystemIntegrationNs;
+namespace Lanterex.Core.SystemIntegration;
 
 /// <summary>Сведения о компьютере — для надписи на обоях и для сервера.</summary>
 public static class SystemInfoProbe
@@ -64,14 +64,14 @@ public static class SystemInfoProbe
     }
 
     /// <summary>
-    /// Надпись на обоях: заголовок — номер кассы (<paramref name="platformId"/>, 0 — номер ещё не
+    /// Надпись на обоях: заголовок — номер кассы (<paramref name="deskNumber"/>, 0 — номер ещё не
     /// выдан), строки — имя компьютера, IP, ОС, состояние агента и связи с сервером (пустые
     /// состояния не выводятся), версия Lanterex.
     /// </summary>
-    public static (string title, List<string> lines) BuildWallpaperText(int platformId, string runnerStatus,
-        string gatewayStatus, string version, InventoryDto system, List<string> ips)
+    public static (string title, List<string> lines) BuildWallpaperText(int deskNumber, string agentStatus,
+        string hubLinkStatus, string version, InventoryDto system, List<string> ips)
     {
-        var title = platformId > 0 ? $"Касса № {platformId}" : "Касса (номер не выдан)";
+        var title = deskNumber > 0 ? $"Касса № {deskNumber}" : "Касса (номер не выдан)";
         var os = string.IsNullOrWhiteSpace(system.OsCaption)
             ? system.Os
             : $"{system.OsCaption} {system.OsDisplayVersion}".Trim();
@@ -84,13 +84,13 @@ public static class SystemInfoProbe
         {
             lines.Add("ОС: " + os);
         }
-        if (!string.IsNullOrWhiteSpace(runnerStatus))
+        if (!string.IsNullOrWhiteSpace(agentStatus))
         {
-            lines.Add("Агент: " + runnerStatus.Trim());
+            lines.Add("Агент: " + agentStatus.Trim());
         }
-        if (!string.IsNullOrWhiteSpace(gatewayStatus))
+        if (!string.IsNullOrWhiteSpace(hubLinkStatus))
         {
-            lines.Add("Связь с сервером: " + gatewayStatus.Trim());
+            lines.Add("Связь с сервером: " + hubLinkStatus.Trim());
         }
         lines.Add("Lanterex " + version);
         return (title, lines);

@@ -1,4 +1,4 @@
-namespace Lanterex.Core.SystemIntegrationNs;
+namespace Lanterex.Core.SystemIntegration;
 
 /// <summary>Можно ли агенту работать в этой сессии.</summary>
 public static class TerminalServerAgentPolicy

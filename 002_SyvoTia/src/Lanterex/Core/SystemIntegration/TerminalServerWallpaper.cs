@@ -3,7 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32;
 
-namespace Lanterex.Core.SystemIntegrationNs;
+namespace Lanterex.Core.SystemIntegration;
 
 /// <summary>
 /// Обои на терминальном сервере. Задача ТС рисует надпись на обоях каждой сессии в папку

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
-namespace Lanterex.Core.SystemIntegrationNs;
+namespace Lanterex.Core.SystemIntegration;
 
 /// <summary>Сессии пользователей Windows.</summary>
 [SupportedOSPlatform("windows")]

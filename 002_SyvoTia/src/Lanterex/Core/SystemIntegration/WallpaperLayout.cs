@@ -1,4 +1,4 @@
-namespace Lanterex.Core.SystemIntegrationNs;
+namespace Lanterex.Core.SystemIntegration;
 
 /// <summary>Раскладка надписи на обоях.</summary>
 public static class WallpaperLayout
