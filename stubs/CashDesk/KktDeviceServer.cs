@@ -1,7 +1,7 @@
 // STAND-IN: the fiscal register (KKT) with its vendor drivers (АТОЛ, POScenter) and their test
 // driver, as the agent reaches them through the driver's HTTP bridge (setting Kkt.DriverUrl). One
 // register; a test's own calls set whether it is there, who holds its channel and whether a receipt
-// is open. The test driver's "piot-ready" sets the ТС ПИоТ licence and flag 20 and reboots it.
+// is open. The test driver's "piot-ready" sets the ТС ПИоТ licence and the «20. ЕС ПИоТ» flag and reboots it.
 using Lanterex.Contracts;
 using Lanterex.Stubs;
 
@@ -51,7 +51,7 @@ public sealed class KktDeviceServer : LoopbackServer
                 return (200, new { ok = false, error = "тест-драйвер POScenter не нашёл ККТ" });
             if (Holder is not null) return (200, new { ok = false, busy = true, holder = Holder, error = "канал занят" });
             PiotLicensed = true;
-            Flag20 = true;
+            EsPiotFlag = true;
             Reboots++;
             return (200, new { ok = true, message = "Лицензия ИТС активна, «20. ЕС ПИоТ» включён, ККТ перезагружена." });
         });
@@ -70,7 +70,7 @@ public sealed class KktDeviceServer : LoopbackServer
     /// <summary>An open receipt; null — the register does not tell.</summary>
     public bool? ReceiptOpen { get; set; } = false;
     public bool PiotLicensed { get; private set; }
-    public bool Flag20 { get; private set; }
+    public bool EsPiotFlag { get; private set; }
     public int Reboots { get; private set; }
 
     private sealed class ReadRequest

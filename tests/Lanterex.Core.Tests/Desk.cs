@@ -59,7 +59,7 @@ internal sealed class Desk : IDisposable
 
     /// <summary>Runs the request; the cashier answers from <see cref="Answers"/>, then by default.</summary>
     public Task<CommandResult> RunAsync(RecoveryRequest request, bool withCashier = true, ICashierUi? ui = null, CancellationToken ct = default) =>
-        Orchestrator(ui).RunAsync(request, new Collect(Progress), withCashier ? Ask : null, ct);
+        Orchestrator(ui).RunAsync(request, new ProgressRecorder(Progress), withCashier ? Ask : null, ct);
 
     public Task<CommandResult> RunAsync(string scenarioId, params string[] answers)
     {
@@ -81,7 +81,7 @@ internal sealed class Desk : IDisposable
     }
 
     /// <summary>Progress as it is reported, without a synchronization context in between.</summary>
-    private sealed class Collect(List<ProgressEvent> list) : IProgress<ProgressEvent>
+    private sealed class ProgressRecorder(List<ProgressEvent> list) : IProgress<ProgressEvent>
     {
         public void Report(ProgressEvent value)
         {

@@ -7,7 +7,7 @@ namespace Lanterex.Core.Tests;
 
 public class RecoveryRunTests
 {
-    private static readonly byte[] Msi = "MSI"u8.ToArray();
+    private static readonly byte[] InstallerBytes = "MSI"u8.ToArray();
 
     [Fact]
     public async Task DryRunFromTheDetailsWindowSaysWhatItWouldDoAndChangesNothing()
@@ -15,7 +15,7 @@ public class RecoveryRunTests
         using var desk = new Desk();
         desk.Machine.Install("ЕСМ", "1.6.2");
         desk.Hub.SetTarget("esm", "1.6.3.2");
-        desk.Hub.AddDistribution("esm", "1.6.3.2", "esm-1.6.3.2.msi", Msi);
+        desk.Hub.AddDistribution("esm", "1.6.3.2", "esm-1.6.3.2.msi", InstallerBytes);
         var request = new RecoveryRequest { Type = CommandType.DryRunCheck, DryRun = true, Origin = CommandOrigin.PassiveDetection };
 
         var result = await desk.RunAsync(request, withCashier: false);
@@ -41,7 +41,7 @@ public class RecoveryRunTests
         using var desk = new Desk();
         desk.Machine.Install("ЕСМ", "1.6.2");
         desk.Hub.SetTarget("esm", "1.6.3.2");
-        desk.Hub.AddDistribution("esm", "1.6.3.2", "esm.msi", Msi, "ACCEPT=1");
+        desk.Hub.AddDistribution("esm", "1.6.3.2", "esm.msi", InstallerBytes, "ACCEPT=1");
         var installed = "";
         desk.Machine.Installer = (_, args) =>
         {
@@ -115,7 +115,7 @@ public class RecoveryRunTests
         using var desk = new Desk();
         desk.Machine.Install("МойАссистент", state == "current" ? "2.0" : "1.0");
         if (state != "no-target") desk.Hub.SetTarget("myassistant", "2.0");
-        if (state != "no-distribution") desk.Hub.AddDistribution("myassistant", "2.0", "ma-setup.exe", Msi, "/S");
+        if (state != "no-distribution") desk.Hub.AddDistribution("myassistant", "2.0", "ma-setup.exe", InstallerBytes, "/S");
         desk.Machine.Installer = (_, _) =>
         {
             desk.Machine.Install("МойАссистент", "2.0.0");
@@ -165,7 +165,7 @@ public class RecoveryRunTests
 
         Assert.Equal(outcome, result.Outcome);
         var licensed = vendor == "poscenter";
-        Assert.Equal(licensed, desk.Kkt.PiotLicensed && desk.Kkt.Flag20);
+        Assert.Equal(licensed, desk.Kkt.PiotLicensed && desk.Kkt.EsPiotFlag);
         Assert.Equal(licensed ? ["consent: Технические работы с кассовым аппаратом", "banner: Технические работы с кассовым аппаратом", "banner closed"] : [], ui.Log);
         Assert.Equal(licensed ? ["close moysklad", "kill DrvFRTst", "launch moysklad"] : [], desk.Machine.Log);
         Assert.Equal("moysklad", desk.Kkt.Holder);
@@ -187,7 +187,7 @@ public class RecoveryRunTests
         var step = new ScenarioStep { Id = "s", Block = "install-or-update", Params = { ["softwareKey"] = "lmchz", ["targetVersion"] = "2.1.0" } };
         desk.Machine.Programs.RemoveAll(p => p.Name == "ЛМ ЧЗ");
         var arguments = state == "forbidden-args" ? "REMOVE=ALL" : "USER={login} PASS={password}";
-        desk.Hub.AddDistribution("lmchz", "2.1.0", "lm.msi", Msi, arguments);
+        desk.Hub.AddDistribution("lmchz", "2.1.0", "lm.msi", InstallerBytes, arguments);
         desk.Hub.SetSecret("lmcred", state == "lm-bad-pair" ? "kassa;1:pw" : state == "lm-no-pair" ? null : "kassa1:p:w");
         desk.Machine.Installer = (_, _) =>
         {

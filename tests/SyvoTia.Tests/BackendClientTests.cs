@@ -154,7 +154,7 @@ public class BackendClientTests
 
         Assert.Equal(new FamilyMutationResult.Success(), await new FamilyClient(rootClient).MutateAsync(FamilyMutation.Enable, null, default));
         var family = (await rootClient.BootstrapAsync(default)).Family!;
-        Assert.Equal((FamilyRole.Root, 1, 5), (family.Role, family.TotalDevices, family.MaxDevices));
+        Assert.Equal((FamilyRole.Root, 1, BackendStub.MaxFamilyDevices), (family.Role, family.TotalDevices, family.MaxDevices));
         Assert.True(family.IsValid());
 
         Assert.Equal(new FamilyMutationResult.Rejected("family_code_invalid"), await child.MutateAsync(FamilyMutation.Join, "AAAA0000", default));
