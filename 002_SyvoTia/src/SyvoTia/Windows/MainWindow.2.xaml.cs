@@ -123,9 +123,7 @@ public sealed partial class MainWindow : Window
 
     private void ApplyTechnicalInformation()
     {
-        var visible = true;
-        TechnicalInformationPanel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
-        if (!visible) return;
+        TechnicalInformationPanel.Visibility = Visibility.Visible;
         var email = string.IsNullOrWhiteSpace(_bootstrap.Email) ? null : _bootstrap.Email;
         CopyTechnicalEmailButton.Visibility = email is null ? Visibility.Collapsed : Visibility.Visible;
         TechnicalEmailDivider.Visibility = email is null ? Visibility.Collapsed : Visibility.Visible;
@@ -342,7 +340,7 @@ public sealed partial class MainWindow : Window
                     _ => "Не удалось применить код. Проверьте соединение и попробуйте снова."
                 };
                 PromoFeedbackTextBlock.Text = text;
-                PromoFeedbackTextBlock.Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0xFF, 0xFF, 0x8B, 0x83));
+                PromoFeedbackTextBlock.Foreground = new SolidColorBrush(Danger);
                 PromoFeedbackTextBlock.Visibility = Visibility.Visible;
                 // The server says a code was already used, so refresh. RefIdUsed should then get a
                 // value and block further attempts.

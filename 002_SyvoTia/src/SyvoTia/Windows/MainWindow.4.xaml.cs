@@ -45,12 +45,12 @@ public sealed partial class MainWindow
             : ColorHelper.FromArgb(0xFF, 0xFF, 0xA0, 0x00));
         // True when no email is set, which selects the registration prompt instead of the renewal
         // prompt.
-        var email = string.IsNullOrWhiteSpace(_bootstrap.Email);
+        var emailMissing = string.IsNullOrWhiteSpace(_bootstrap.Email);
         SubscriptionStatusTextBlock.Text = hasActiveAccess
             ? _bootstrap.ExpiresAt is { } expiresAt
                 ? "Подписка активна · " + DaysLeftPhrase(expiresAt)
                 : "Подписка активна"
-            : email
+            : emailMissing
                 ? "Требуется регистрация"
                 : "Продлить подписку";
         SubscriptionStatusTextBlock.Foreground = new SolidColorBrush(hasActiveAccess
@@ -70,18 +70,18 @@ public sealed partial class MainWindow
         // 0, so an already expired date reads as 0 rather than a negative number.
         var days = Math.Max(0, expiresAt.DayNumber - DateOnly.FromDateTime(DateTime.UtcNow).DayNumber);
         var mod100 = days % 100;
-        string days_unit;
+        string noun;
         // Russian plural rule: 11 through 14 always take the genitive plural regardless of the
         // last digit, e.g. 11, 112 and 214 give "дней".
         if (mod100 is >= 11 and <= 14)
         {
-            days_unit = "дней";
+            noun = "дней";
         }
         else
         {
             // Otherwise the last digit decides: 1 gives "день" (21), 2–4 give "дня" (23),
             // everything else including 0 gives "дней" (25, 0).
-            days_unit = (days % 10) switch
+            noun = (days % 10) switch
             {
                 1 => "день",
                 2 or 3 or 4 => "дня",
@@ -92,7 +92,7 @@ public sealed partial class MainWindow
         // The verb agrees with the noun: singular only when the count ends in 1 but not 11, e.g.
         // "Остался 21 день" but "Осталось 11 дней".
         var verb = days % 10 == 1 && mod100 != 11 ? "Остался" : "Осталось";
-        return $"{verb} {days} {days_unit}";
+        return $"{verb} {days} {noun}";
     }
 
     private void UpdateMoscowHint(VpnConnectionState state)
@@ -306,7 +306,7 @@ public sealed partial class MainWindow
 
         // Release past half the travel means "on"; a toggle happens only when that differs from
         // the current connection, otherwise the thumb snaps back to match the state.
-        var movedPastMiddle = SliderThumbTransform.X >= SliderTravel / 2;
+        var movedPastMiddle = SliderThumbTransform.X >= SliderMiddle;
         if (movedPastMiddle != (_connectionStateMachine.CurrentState == VpnConnectionState.Connected))
         {
             await ToggleVpnAsync();
@@ -369,7 +369,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private Border Card(string city, VpnServer? server, bool enabled)
+    private Border Card(string title, VpnServer? server, bool enabled)
     {
         var selected = server?.Key == _selectedServerKey;
         // The unavailable look only applies while disconnected or in error, since the server is
@@ -391,7 +391,7 @@ public sealed partial class MainWindow
         var panel = new StackPanel { Spacing = 5 };
         panel.Children.Add(new TextBlock
         {
-            Text = city,
+            Text = title,
             HorizontalAlignment = HorizontalAlignment.Center,
             Foreground = new SolidColorBrush(Colors.White),
             FontSize = 15,

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
                 IsActive = true,
                 Width = 16,
                 Height = 16,
-                Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 181, 186, 214)),
+                Foreground = new SolidColorBrush(Muted),
                 VerticalAlignment = VerticalAlignment.Center
             };
         }
@@ -39,9 +39,9 @@ public sealed partial class MainWindow : Window
         {
             // Round-trip thresholds: under 400 ms is green, 400 to 1000 ms inclusive is yellow,
             // above 1000 ms is red. For example, 400 ms is yellow and 1001 ms is red.
-            var color = r.RttMs < 400
+            var color = r.RttMs < ServerProbeConfig.GreenRttUpperBoundMs
                 ? ColorHelper.FromArgb(255, 51, 212, 99)
-                : r.RttMs <= 1000
+                : r.RttMs <= ServerProbeConfig.YellowRttUpperBoundMs
                     ? ColorHelper.FromArgb(255, 250, 204, 51)
                     : ColorHelper.FromArgb(255, 230, 77, 77);
             var probeStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
             IsActive = measuring || ShouldRunServerProbes,
             Width = 16,
             Height = 16,
-            Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 181, 186, 214)),
+            Foreground = new SolidColorBrush(Muted),
             VerticalAlignment = VerticalAlignment.Center
         };
     }
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
             // non-empty UUID; otherwise the selection just moves and the next connect uses it.
             if (_connectionStateMachine.CurrentState == VpnConnectionState.Connected &&
                 _bootstrap.State == BootstrapState.Ready &&
-                _bootstrap.XrayUuid is { Length: > 0 } replacementUuid)
+                _bootstrap.XrayUuid is { Length: > 0 } uuid)
             {
                 // The selection and UI are updated before awaiting the reconnect, so the cards
                 // already show the replacement while it is pending.
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     await _singBoxProcessController.ReconnectAsync(
-                        new VpnConnectionSnapshot(replacement, replacementUuid, _uiState.RoutingMode),
+                        new VpnConnectionSnapshot(replacement, uuid, _uiState.RoutingMode),
                         VisibleServers);
                 }
                 catch
@@ -190,10 +190,10 @@ public sealed partial class MainWindow : Window
         // Any bootstrap state other than Loading or Ready is treated as a failure that overrides
         // the connection text and turns it red.
         var bootstrapUnavailable = _bootstrap.State is not (BootstrapState.Loading or BootstrapState.Ready);
-        var showServerAction = _bootstrap.State == BootstrapState.NoAccess;
-        var serverActionText = string.IsNullOrWhiteSpace(_bootstrap.Email) ? "Требуется регистрация" : "Продлить подписку";
-        StatusTextBlock.Text = showServerAction
-            ? serverActionText
+        var showAccessAction = _bootstrap.State == BootstrapState.NoAccess;
+        var accessActionText = string.IsNullOrWhiteSpace(_bootstrap.Email) ? "Требуется регистрация" : "Продлить подписку";
+        StatusTextBlock.Text = showAccessAction
+            ? accessActionText
             : bootstrapUnavailable
                 ? BootstrapText()
                 : recovering
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
                     : status.State == VpnConnectionState.Error && _singBoxProcessController.LastFailureMessage is { Length: > 0 } failureMessage
                         ? failureMessage
                         : status.State == VpnConnectionState.Disconnected ? "Отключено" : status.DisplayText;
-        StatusTextBlock.Foreground = new SolidColorBrush(showServerAction
+        StatusTextBlock.Foreground = new SolidColorBrush(showAccessAction
             ? ColorHelper.FromArgb(255, 250, 204, 51)
             : bootstrapUnavailable
                 ? ColorHelper.FromArgb(255, 230, 77, 77)
@@ -210,11 +210,11 @@ public sealed partial class MainWindow : Window
                 VpnConnectionState.Connected => ColorHelper.FromArgb(255, 51, 212, 99),
                 VpnConnectionState.Connecting or VpnConnectionState.Disconnecting => ColorHelper.FromArgb(255, 250, 204, 51),
                 VpnConnectionState.Error => ColorHelper.FromArgb(255, 230, 77, 77),
-                _ => ColorHelper.FromArgb(255, 181, 186, 214)
+                _ => Muted
             });
-        StatusActionButton.IsHitTestVisible = showServerAction;
-        StatusActionButton.IsEnabled = showServerAction;
-        AutomationProperties.SetName(StatusActionButton, showServerAction ? serverActionText : string.Empty);
+        StatusActionButton.IsHitTestVisible = showAccessAction;
+        StatusActionButton.IsEnabled = showAccessAction;
+        AutomationProperties.SetName(StatusActionButton, showAccessAction ? accessActionText : string.Empty);
         ServerStatusTextBlock.Visibility = Visibility.Collapsed;
         ShieldServerCityTextBlock.Text = SelectedServer?.City ?? string.Empty;
         ShieldServerCityTextBlock.Visibility = !bootstrapUnavailable && SelectedServer is not null

@@ -13,36 +13,36 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void UpdateSlider(VpnConnectionState state)
     {
-        double x; bool tr;
+        double thumbX; bool transitioning;
 
         // Connected puts the knob at full travel on the right.
         if (state == VpnConnectionState.Connected)
         {
-            x = SliderTravel; 
+            thumbX = SliderTravel; 
         }
         else
         {
-            tr = state == VpnConnectionState.Connecting || state == VpnConnectionState.Disconnecting;
-            x = tr ? SliderMiddle : 0d;
+            transitioning = state == VpnConnectionState.Connecting || state == VpnConnectionState.Disconnecting;
+            thumbX = transitioning ? SliderMiddle : 0d;
         }
 
-        SliderThumbTransform.X = x;
+        SliderThumbTransform.X = thumbX;
 
-        global::Windows.UI.Color c;
+        global::Windows.UI.Color color;
 
         if (state == VpnConnectionState.Connected)
         {
-            c = ColorHelper.FromArgb(255, 51, 212, 99); 
+            color = ColorHelper.FromArgb(255, 51, 212, 99); 
         }
         else
         {
-            tr = state == VpnConnectionState.Connecting || state == VpnConnectionState.Disconnecting;
-            c = tr ? ColorHelper.FromArgb(255, 250, 204, 51) : ColorHelper.FromArgb(255, 230, 77, 77);
+            transitioning = state == VpnConnectionState.Connecting || state == VpnConnectionState.Disconnecting;
+            color = transitioning ? ColorHelper.FromArgb(255, 250, 204, 51) : ColorHelper.FromArgb(255, 230, 77, 77);
         }
 
-        SliderThumb.Background = new SolidColorBrush(c);
+        SliderThumb.Background = new SolidColorBrush(color);
         // The border reuses the knob colour at alpha 150 of 255, about 59% opaque.
         SliderTrack.BorderBrush = new SolidColorBrush(
-            ColorHelper.FromArgb(150, c.R, c.G, c.B));
+            ColorHelper.FromArgb(150, color.R, color.G, color.B));
     }
 }

@@ -567,8 +567,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        if (server is not { } selectedServer ||
-            string.IsNullOrEmpty(_bootstrap.XrayUuid) is true)
+        if (string.IsNullOrEmpty(_bootstrap.XrayUuid))
         {
             return;
         }
@@ -579,7 +578,7 @@ public sealed partial class MainWindow
         try
         {
             await _singBoxProcessController.ReconnectAsync(
-                new VpnConnectionSnapshot(selectedServer, _bootstrap.XrayUuid!, _uiState.RoutingMode),
+                new VpnConnectionSnapshot(server, _bootstrap.XrayUuid!, _uiState.RoutingMode),
                 VisibleServers);
             // The selection changes only after the reconnect reaches Connected, so a failed switch
             // keeps the old server.
@@ -644,9 +643,9 @@ public sealed partial class MainWindow
             return;
         }
 
-        var endOffset = e.GetCurrentPoint(ServerCarouselScrollViewer).Position.X;
+        var endX = e.GetCurrentPoint(ServerCarouselScrollViewer).Position.X;
         // Movement under 8 pixels between press and release counts as a tap, not a drag.
-        var wasTap = Math.Abs(endOffset - _carouselDragStartX) < 8;
+        var wasTap = Math.Abs(endX - _carouselDragStartX) < 8;
         var pressedKey = _carouselPressedServerKey;
         _isCarouselDragging = false;
         _carouselPressedServerKey = null;

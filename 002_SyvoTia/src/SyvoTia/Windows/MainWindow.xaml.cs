@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         {
             SubscriptionShieldIcon.Visibility = Visibility.Collapsed;
             SubscriptionStatusFallbackIcon.Text = "…";
-            SubscriptionStatusFallbackIcon.Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 181, 186, 214));
+            SubscriptionStatusFallbackIcon.Foreground = new SolidColorBrush(Muted);
             SubscriptionStatusFallbackIcon.FontFamily = new Microsoft.UI.Xaml.Media.FontFamily("Segoe UI");
             SubscriptionStatusFallbackIcon.Visibility = Visibility.Visible;
             SubscriptionTitleTextBlock.Text = "Обновляем статус…";
@@ -105,12 +105,12 @@ public sealed partial class MainWindow : Window
         var offers = _bootstrap.RenewalOptions;
         // Offers are shown only when exactly three arrive, because they are mapped by position to
         // the year, three-month and one-month cards; family children never see them.
-        var showRenewAfterFamily =
+        var showRenewalCards =
             _bootstrap.Family?.Role != FamilyRole.Child &&
             canRenew &&
             offers is { Count: 3 };
-        SetRenewalCardsVisibility(showRenewAfterFamily);
-        if (showRenewAfterFamily)
+        SetRenewalCardsVisibility(showRenewalCards);
+        if (showRenewalCards)
         {
             // Index 0 is the yearly card, 1 the three-month card and 2 the monthly card; the
             // monthly card has no period-discount label, hence null.

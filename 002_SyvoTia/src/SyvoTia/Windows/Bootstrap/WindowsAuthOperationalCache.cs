@@ -56,11 +56,11 @@ internal sealed class WindowsAuthOperationalCache
         try
         {
             var protectedBytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(entry, _json), Entropy, DataProtectionScope.CurrentUser);
-            var cache = Path.GetDirectoryName(_path)!;
-            Directory.CreateDirectory(cache);
+            var folder = Path.GetDirectoryName(_path)!;
+            Directory.CreateDirectory(folder);
             // The random hidden temp name keeps concurrent saves from colliding; CreateNew fails
             // rather than reuse an existing file.
-            var temp = Path.Combine(cache, $".{FileName}.{Guid.NewGuid():N}.tmp");
+            var temp = Path.Combine(folder, $".{FileName}.{Guid.NewGuid():N}.tmp");
             try
             {
                 using (var file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None,
@@ -104,7 +104,7 @@ internal sealed class WindowsAuthOperationalCache
             || result.State == BootstrapState.Ready && string.IsNullOrWhiteSpace(result.XrayUuid)
             || result.State == BootstrapState.NoAccess && result.XrayUuid is not null
             || result.DiscountFinal is < 0 or > 100 || result.DiscountFinal % 5 != 0
-            || !TryRenewalOptions(result.RenewalOptions, out var renewalOptions)
+            || !TryCreateRenewalOptions(result.RenewalOptions, out var renewalOptions)
             || result.Family is not null && !result.Family.IsValid())
             return false;
         // Load revalidates uniqueness and node canonicality before anything can influence live state.
@@ -150,7 +150,7 @@ internal sealed class WindowsAuthOperationalCache
         IReadOnlyList<RenewalOption>? renewalOptions = null;
         // Renewal options are checked only for schema 6 and later; older entries restore with null
         // options rather than failing.
-        if (entry.SchemaVersion >= 6 && !TryRenewalOptions(entry.RenewalOptions, out renewalOptions)) return false;
+        if (entry.SchemaVersion >= 6 && !TryRestoreRenewalOptions(entry.RenewalOptions, out renewalOptions)) return false;
 
         var servers = new List<VpnServer>(entry.Servers.Count);
         var keys = new HashSet<string>(StringComparer.Ordinal);
@@ -188,7 +188,7 @@ internal sealed class WindowsAuthOperationalCache
         return true;
     }
 
-    private static bool TryRenewalOptions(IReadOnlyList<RenewalOption>? options, out List<RenewalOptionEntry>? entries)
+    private static bool TryCreateRenewalOptions(IReadOnlyList<RenewalOption>? options, out List<RenewalOptionEntry>? entries)
     {
         entries = null;
         // Null options are valid and stay null rather than being replaced by a single period.
@@ -214,7 +214,7 @@ internal sealed class WindowsAuthOperationalCache
         return true;
     }
 
-    private static bool TryRenewalOptions(List<RenewalOptionEntry>? entries, out IReadOnlyList<RenewalOption>? options)
+    private static bool TryRestoreRenewalOptions(List<RenewalOptionEntry>? entries, out IReadOnlyList<RenewalOption>? options)
     {
         options = null;
         if (entries is null) return true;

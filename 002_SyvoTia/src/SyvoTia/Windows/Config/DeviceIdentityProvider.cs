@@ -50,7 +50,7 @@ internal sealed class DeviceIdentityProvider
 		{
 			using var searcher = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct");
 			using var results = searcher.Get();
-			foreach (ManagementObject result in results.Cast<ManagementObject>())
+			foreach (ManagementObject result in results)
 			{
 				var raw = result["UUID"]?.ToString()?.Trim();
 				// All-zero and all-0xFF UUIDs are treated as missing, so the search moves on to
@@ -78,8 +78,8 @@ internal sealed class DeviceIdentityProvider
 		{
 			// The 64-bit registry view is opened explicitly so the same key is read whatever the
 			// process bitness.
-			using var base64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-			using var key = base64.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+			using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+			using var key = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
 			return key?.GetValue("MachineGuid") is string guid && !string.IsNullOrWhiteSpace(guid)
 				? guid.Trim().ToLowerInvariant()
 				: null;
