@@ -1,7 +1,7 @@
 namespace Lanterex.Contracts.Scenarios;
 
 /// <summary>
-/// Встроенные сценарии (вшиты в сборку, §11).
+/// Встроенные сценарии (вшиты в сборку).
 /// </summary>
 public static class BuiltinScenarios
 {
@@ -32,7 +32,7 @@ public static class BuiltinScenarios
     }
 
     /// <summary>
-    /// Конфиг Windows-кнопки (§9): если список сценариев пуст/отсутствует — <see cref="DefaultButtonScenarioId"/>.
+    /// Конфиг Windows-кнопки: если список сценариев пуст/отсутствует — <see cref="DefaultButtonScenarioId"/>.
     /// Иначе — перечисленные id по порядку; неизвестные id пропускаются. Дубликаты убираются.
     /// </summary>
     public static List<ScenarioDoc> ResolveButtonScenarios(IEnumerable<string>? keys)
@@ -79,7 +79,7 @@ public static class BuiltinScenarios
 
     // ---------------- helpers ----------------
 
-    /// <summary>Мастер починки ТС ПИоТ (§11.1): диагностика → ESM → LmChz →
+    /// <summary>Мастер починки ТС ПИоТ: диагностика → ESM → LmChz →
     /// early рестарт → trySale → повторная диагностика → при неудаче ККТ/перезагрузка
     /// ККТ/перезапуск МС/Services → финальная проверка → terminal done | escalate.</summary>
     private static ScenarioDoc TspiotHeal()
@@ -161,7 +161,7 @@ public static class BuiltinScenarios
         return d;
     }
 
-    /// <summary>Только диагностика, без изменений: отчёт + краткое заключение (§11.3).</summary>
+    /// <summary>Только диагностика, без изменений: отчёт + краткое заключение.</summary>
     private static ScenarioDoc TspiotDiag()
     {
         var d = new ScenarioDoc

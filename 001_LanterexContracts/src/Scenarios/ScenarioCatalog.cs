@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Lanterex.Contracts.Scenarios;
 
 /// <summary>
-/// Описание сценария = линейный список шагов (§8.4). Ветки — исключение (§10):
+/// Описание сценария = линейный список шагов. Ветки — исключение:
 /// по умолчанию шаги идут подряд.
 /// </summary>
 public sealed class ScenarioDoc
@@ -11,12 +11,12 @@ public sealed class ScenarioDoc
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     public int Version { get; set; } = 1;
-    /// <summary>Где доступен сценарий (§18.1); по умолчанию "both".</summary>
+    /// <summary>Где доступен сценарий; по умолчанию "both".</summary>
     public string Usage { get; set; } = "both";
     public string? CashierTitle { get; set; }
     public string? CashierIcon { get; set; }
     public string? CashierHint { get; set; }
-    /// <summary>Применимость сценария (§17.6): вендор ККТ / обязательное ПО / категория
+    /// <summary>Применимость сценария: вендор ККТ / обязательное ПО / категория
     /// компьютера.</summary>
     public ScenarioApplicability? Applicability { get; set; }
     public List<ScenarioStep> Steps { get; set; } = new();
